@@ -1,0 +1,607 @@
+/*
+ * Lets a customer edit a report that has not been accepted yet and view a single report in its own
+ * window, using a WinForms client. The editor dialog collects a new title and problem and posts
+ * them once, reusing one request id and one body across retries. It reloads the history list only
+ * after a successful post. Small holder classes carry state into event handlers for header layout,
+ * page switching, exception-trapping wrappers and a photo-list tooltip. The largest holder keeps
+ * every control and flag of the report window: it renders the record, decides which buttons are
+ * usable, and refuses closing or attaching while an action is busy or its result is unconfirmed.
+ */
+using System;
+using System.Collections.Generic;
+using System.Windows.Forms;
+
+public sealed partial class AgentForm : Form
+{
+    /// <summary>
+    /// Opens a modal editor over parent for report id, prefilled from record's "title" and
+    /// "problem" keys. A null value shows as an empty box, and a missing key throws before the
+    /// dialog appears. The returned task completes once the dialog has closed.
+    /// </summary>
+    private async System.Threading.Tasks.Task editUnacceptedReport(System.Windows.Forms.Form parent, string id, System.Collections.Generic.Dictionary<string, object> record)
+    {
+        // Created before the try so the finally can dispose it however the wiring or showing ends.
+        Form dialog = new Form { Text = "编辑未接单报障", Size = new System.Drawing.Size(760, 640), StartPosition = FormStartPosition.CenterParent, Font = Font, Padding = new Padding(20), BackColor = Canvas };
+        try
+        {
+            TextBox name = new TextBox { Dock = DockStyle.Top, Text = Convert.ToString(record["title"]), MaxLength = 160 };
+            TextBox text = new TextBox { Dock = DockStyle.Fill, Multiline = true, ScrollBars = ScrollBars.Vertical, Text = Convert.ToString(record["problem"]), MaxLength = 1800 };
+            System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>> images = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>();
+            ListBox list = new ListBox { Dock = DockStyle.Bottom, Height = 90 };
+            FlowLayoutPanel row = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 60 };
+            Button add = new Button { Text = "补充附件", Width = 120, Height = 40 };
+            Button remove = new Button { Text = "移除新增图", Width = 120, Height = 40 };
+            Button save = new Button { Text = "保存修改", Width = 120, Height = 40, BackColor = Primary, ForeColor = System.Drawing.Color.White };
+            Label hint = new Label { Dock = DockStyle.Bottom, Height = 48, Text = "仅未接单时可修改。原有附件保留，可补充附件（总计最多5个）。", ForeColor = Muted };
+            // These three locals are captured by the handlers below, so they keep their values
+            // across clicks for the lifetime of this dialog.
+            bool saving = false;
+            string pending = "";
+            string payload = "";
+            // Cancels every close, including the title-bar button, while a save is in flight.
+            dialog.FormClosing += delegate(object s, FormClosingEventArgs e) { e.Cancel = saving; };
+            // The three-attachment cap is checked only after a file is chosen, so a fourth pick is
+            // refused with its message shown in hint. ReadAttachment failures are shown there too.
+            // images and list grow together, which keeps their indexes aligned.
+            add.Click += delegate(object s, EventArgs e) { try { using (OpenFileDialog picker = new OpenFileDialog { Filter = AttachmentFilter }) { if (picker.ShowDialog(dialog) == DialogResult.OK) { if (images.Count >= 3) throw new Exception("每条消息最多3个附件"); images.Add(ReadAttachment(picker.FileName)); list.Items.Add(picker.FileName); } } } catch (Exception x) { hint.Text = x.Message; } };
+            // Depends on images and list sharing indexes. With nothing selected, SelectedIndex is
+            // -1 and nothing is removed.
+            remove.Click += delegate(object s, EventArgs e) { if (list.SelectedIndex >= 0) { images.RemoveAt(list.SelectedIndex); list.Items.RemoveAt(list.SelectedIndex); } };
+            save.Click += async delegate(object s, EventArgs e)
+            {
+                // Stops a second click that arrives before the buttons below are disabled.
+                if (saving)
+                {
+                    return;
+                }
+                 System.Collections.Generic.Dictionary<string, object> item = record;
+                string v = text.Text.Trim();
+                if (name.Text.Trim() == "" || v == "")
+                {
+                    MessageBox.Show(this, "标题与问题不能为空", "未接单报障");
+                    return;
+                }
+                // Nothing changed and nothing attached, so the dialog closes without a request.
+                // Only the edited values are trimmed: a stored title "Printer" against a typed "
+                // Printer " still counts as unchanged.
+                if (Convert.ToString(item["title"]) == name.Text.Trim() && Convert.ToString(item["problem"]) == v && images.Count == 0)
+                {
+                    dialog.Close();
+                    return;
+                }
+                try
+                {
+                    saving = true;
+                    save.Enabled = false;
+                    add.Enabled = false;
+                    remove.Enabled = false;
+                    name.Enabled = false;
+                    text.Enabled = false;
+                    // The first attempt fixes the request id, and any later attempt in the same
+                    // dialog repeats it. A retry after a failure therefore carries the same id as
+                    // the first post.
+                    string requestId = pending != "" ? pending : Guid.NewGuid().ToString("N");
+                    pending = requestId;
+                    // Built once: "value" holds title and problem serialized to a JSON string,
+                    // nested inside the outer object with "value_type" set to "json". Once payload
+                    // is set, later attempts send it verbatim.
+                    payload = payload != "" ? payload : JsonSerializer.Serialize(new Dictionary<string, object>{{"value",JsonSerializer.Serialize(new Dictionary<string, object>{{"title",name.Text.Trim()},{"problem",v}})},{"value_type","json"},{"filename",""},{"image",null}});
+                    await Post(Base + v1 + "reports/" + Uri.EscapeDataString(id) + "/update", new Dictionary<string, object>{{"request_id",requestId},{"payload",payload}});
+                    MessageBox.Show(this, "已提交给启明审核。审核通过后才会更新，也可继续撤回报障。", "未接单报障");
+                    Cursor = Cursors.Default;
+                    // saving must be false before Close below, or the FormClosing handler would
+                    // cancel the close.
+                    saving = false;
+                    save.Enabled = true;
+                    add.Enabled = true;
+                    remove.Enabled = true;
+                    name.Enabled = true;
+                    text.Enabled = true;
+                    dialog.Close();
+                    // History reloads only after the post succeeded and the dialog has been
+                    // closed.
+                    await LoadHistory();
+                }
+                catch (Exception x)
+                {
+                    // On failure the inputs come back with their text intact. pending and payload
+                    // stay set for the next attempt.
+                    MessageBox.Show(this, "保存未完成：" + x.Message, "已保留您填写的内容");
+                    Cursor = Cursors.Default;
+                    saving = false;
+                    save.Enabled = true;
+                    add.Enabled = true;
+                    remove.Enabled = true;
+                    name.Enabled = true;
+                    text.Enabled = true;
+                }
+            };
+            row.Controls.AddRange(new Control[]{add,remove,save});
+            // WinForms docks controls from the last added to the first. name takes the top, then
+            // hint, row and list stack at the bottom, and text, added first, fills whatever space
+            // remains.
+            dialog.Controls.Add(text); dialog.Controls.Add(list); dialog.Controls.Add(row); dialog.Controls.Add(hint); dialog.Controls.Add(name);
+            dialog.ShowDialog(parent);
+        }
+        finally
+        {
+            // Disposing the form also disposes the child controls it contains.
+            if (dialog != null) dialog.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// Holds the header panel and its settings button so a resize handler can reach both.
+    /// </summary>
+    private sealed class ad
+    {
+        public Panel header;
+        public Button settingsLink;
+        public AgentForm hf;
+        public ad()
+        {
+        }
+
+        /// <summary>
+        /// Keeps settingsLink 170 px in from the header's right edge; a 900 px header puts it at
+        /// Left 730.
+        /// </summary>
+        public void hg(object sender, EventArgs e) => settingsLink.Left = header.Width - 170;
+    }
+
+    private sealed class ae
+    {
+        public ad hh;
+        public int n;
+        public ae()
+        {
+        }
+
+        /// <summary>
+        /// Switches to page n. Only page 1 also reloads history, and the returned task completes
+        /// after that reload.
+        /// </summary>
+        public async System.Threading.Tasks.Task hi()
+        {
+            hh.hf.ShowPage(n);
+            if (n == 1)
+            {
+                await hh.hf.LoadHistory();
+            }
+        }
+    }
+
+    private sealed class ag
+    {
+        public AgentForm ho;
+        public Func<System.Threading.Tasks.Task> action;
+        public ag()
+        {
+        }
+
+        /// <summary>
+        /// Lets a Task-returning action serve as an event handler. Any exception's message goes to
+        /// the owner's status label instead of leaving the async void method.
+        /// </summary>
+        public async void hp(object s, EventArgs e)
+        {
+            try
+            {
+                await action();
+            }
+            catch (Exception c)
+            {
+                ho.status.Text = c.Message;
+            }
+        }
+    }
+
+    private sealed class ai
+    {
+        public Action action;
+        public ai()
+        {
+        }
+
+        /// <summary>
+        /// Runs a synchronous action and returns an already completed task, so it fits where a
+        /// Func&lt;Task&gt; is expected. An exception from action is thrown directly rather than
+        /// stored in the task.
+        /// </summary>
+        public System.Threading.Tasks.Task hv()
+        {
+            action.Invoke();
+            return System.Threading.Tasks.Task.FromResult<int>(0);
+        }
+    }
+
+    private sealed class aj
+    {
+        public ToolTip fileTip;
+        public int tipIndex;
+        public AgentForm hw;
+        public aj()
+        {
+        }
+
+        /// <summary>
+        /// IndexFromPoint gives -1 over empty space, and that or any index past photos.Count shows
+        /// an empty tip. tipIndex skips SetToolTip while the pointer stays on one row, so the tip
+        /// is not reset on every move. Rows of photosList must match photos by index.
+        /// </summary>
+        public void hx(object sender, MouseEventArgs e)
+        {
+            int c = hw.photosList.IndexFromPoint(e.Location);
+            if (c == tipIndex) return;
+            tipIndex = c;
+            fileTip.SetToolTip(hw.photosList, (c < 0 || c >= hw.photos.Count) ? "" : Convert.ToString(hw.photos[c]["filename"]));
+        }
+
+        public void hy(object sender, EventArgs e) => fileTip.Dispose();
+    }
+
+    private async void OpenHistoryRow(object sender, DataGridViewCellEventArgs e)
+    {
+        // A row index of -1 is the column header row. The row's Tag holds the report id, and a
+        // null Tag becomes "".
+        if (e.RowIndex < 0)
+        {
+            return;
+        }
+        await OpenReportDetail(Convert.ToString(historyGrid.Rows[e.RowIndex].Tag));
+    }
+
+    private async System.Threading.Tasks.Task PreviousHistoryPage()
+    {
+        // The page number changes before the reload, so LoadHistory reads the new value.
+        historyPageNumber--;
+        await LoadHistory();
+    }
+
+    private async System.Threading.Tasks.Task NextHistoryPage()
+    {
+        historyPageNumber++;
+        await LoadHistory();
+    }
+
+    /// <summary>
+    /// Pairs the owning form with the report id shown in the detail window.
+    /// </summary>
+    private sealed class aq
+    {
+        public AgentForm ir;
+        public string id;
+        public aq()
+        {
+        }
+    }
+
+    /// <summary>
+    /// Holds the report record that rendering reads.
+    /// </summary>
+    private sealed class ar
+    {
+        public System.Collections.Generic.Dictionary<string, object> r;
+        public ar()
+        {
+        }
+    }
+
+    /// <summary>
+    /// Holds the detail window, which is used as the owner of the message boxes and the file picker
+    /// below.
+    /// </summary>
+    private sealed class at
+    {
+        public Form window;
+        public at()
+        {
+        }
+    }
+
+    private sealed partial class au
+    {
+        /// <summary>
+        /// These references reach the window, the record and the form/id pair through their
+        /// holders, so a record replaced in iu is seen by the next render.
+        /// </summary>
+        public at it;
+        public ar iu;
+        public aq iv;
+        public TextBox display;
+        public FlowLayoutPanel gallery;
+        public TextBox input;
+        public System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>> messageImages;
+        public Label hint;
+        public FlowLayoutPanel bar;
+        public Button reply;
+        public Button confirm;
+        public Button reopen;
+        public Button edit;
+        public Button withdraw;
+        public Button cancel;
+        public Button hide;
+        public Action render;
+        /// <summary>
+        /// A non-empty pendingAction means an action's outcome is still unconfirmed. Together with
+        /// actionBusy, it blocks closing, attaching and clearing attachments.
+        /// </summary>
+        public string pendingAction;
+        public string pendingKey;
+        public string pendingBody;
+        public bool actionBusy;
+        public Func<string, System.Threading.Tasks.Task> act;
+        public Timer poll;
+        public bool polling;
+        public string lastImages;
+        public au()
+        {
+        }
+
+        public void iw()
+        {
+            // Any missing key reads as "", so a partial record still renders and the button rules
+            // treat the absent field as empty.
+            Func<string, string> c = k =>
+                iu.r.ContainsKey(k) ? Convert.ToString(iu.r[k]) : "";
+            System.Text.StringBuilder e = new System.Text.StringBuilder();
+            e.AppendLine("问题：" + c("title"));
+            e.AppendLine("任务编号：" + iv.id);
+            e.AppendLine("处理进度：" + c("progress") + " · 客户确认：" + c("state"));
+            e.AppendLine("接单人：" + c("accepted_by_name"));
+            e.AppendLine();
+            e.AppendLine("我提交的问题");
+            e.AppendLine(c("problem"));
+            e.AppendLine();
+            e.AppendLine("处理结果");
+            e.AppendLine(c("result") == "" ? "尚未填写" : c("result"));
+            e.AppendLine();
+            e.AppendLine("沟通记录（每5秒刷新）");
+            if (iu.r.ContainsKey("replies"))
+            {
+                // Each reply is written as sender, converted time and whether staff or the
+                // customer wrote it, then its content. Attachments are listed by filename only.
+                foreach (System.Collections.Generic.Dictionary<string, object> f in (System.Collections.IEnumerable)iu.r["replies"])
+                {
+                    e.AppendLine(Convert.ToString(f["actor_name"]) + " · " + BeijingTime(f["created_at"]) + " · " + (Convert.ToString(f["source"]) == "staff" ? "启明客服" : "客户反馈"));
+                    e.AppendLine(Convert.ToString(f["content"]));
+                    if (f.ContainsKey("attachments"))
+                    {
+                        foreach (System.Collections.Generic.Dictionary<string, object> g in (System.Collections.IEnumerable)f["attachments"])
+                            e.AppendLine("图片：" + Convert.ToString(g["filename"]) + "（下方缩略图可点击查看）");
+                    }
+                    e.AppendLine();
+                }
+            }
+
+            display.Text = e.ToString();
+            // Example: status "已完成" with any state other than "已确认" enables confirm, reopen, reply
+            // and hide. Once state becomes "已确认", confirm and reply turn off and reopen stays on.
+            confirm.Enabled = c("status") == "已完成" && c("state") != "已确认";
+            reopen.Enabled = c("status") == "已完成" || c("state") == "已确认";
+            reply.Enabled = c("state") != "已确认" && c("status") != "已关闭";
+            // edit and withdraw share one rule: status "待处理" and an empty or missing
+            // "accepted_at".
+            edit.Enabled = withdraw.Enabled = c("status") == "待处理" && c("accepted_at") == "";
+            // cancel is available only while work is "处理中" or "阻塞" and no "申请取消" state is already
+            // recorded.
+            cancel.Enabled = (c("status") == "处理中" || c("status") == "阻塞") && c("state") != "申请取消";
+            hide.Enabled = c("status") == "已完成" || c("status") == "已关闭";
+        }
+
+        public void ix(object sender, FormClosingEventArgs e)
+        {
+            // Closing is refused outright while an action is running or awaiting its result.
+            // Otherwise unsent text or attachments need a Yes to close.
+            if (actionBusy || pendingAction != "")
+            {
+                e.Cancel = true;
+                hint.Text = "正在保存或结果待确认，请等待或重试同一操作";
+            }
+            else if ((input.Text.Trim() != "" || messageImages.Count > 0) && MessageBox.Show(it.window, "尚有未发送内容，确认关闭？", "未发送消息", MessageBoxButtons.YesNo) != DialogResult.Yes)
+            {
+                e.Cancel = true;
+            }
+        }
+
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(au.av))]
+        [System.Diagnostics.DebuggerStepThrough]
+        public System.Threading.Tasks.Task iy(string action)
+        {
+            // Fills a fresh av value with this instance and action, marks it not started with -1,
+            // and starts it through AsyncTaskMethodBuilder. The builder's Task is returned, so a
+            // caller can await the whole action.
+            av c = default;
+            c.jp = this;
+            c.action = action;
+            c.jo = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
+            c.jn = -1;
+            System.Runtime.CompilerServices.AsyncTaskMethodBuilder e = c.jo;
+            e.Start<au.av>(ref c);
+            return c.jo.Task;
+        }
+
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(au.aw))]
+        [System.Diagnostics.DebuggerStepThrough]
+        public void iz(object sender, EventArgs e)
+        {
+            // Same start sequence with AsyncVoidMethodBuilder: nothing is returned, so the event
+            // that raised it cannot await it.
+            aw c = default;
+            c.jx = this;
+            c.sender = sender;
+            c.e = e;
+            c.jw = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
+            c.jv = -1;
+            System.Runtime.CompilerServices.AsyncVoidMethodBuilder f = c.jw;
+            f.Start<au.aw>(ref c);
+        }
+
+        [System.Diagnostics.DebuggerStepThrough]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(au.ax))]
+        public void ja(object sender, EventArgs e)
+        {
+            ax c = default;
+            c.kc = this;
+            c.sender = sender;
+            c.e = e;
+            c.kb = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
+            c.ka = -1;
+            System.Runtime.CompilerServices.AsyncVoidMethodBuilder f = c.kb;
+            f.Start<au.ax>(ref c);
+        }
+
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(au.ay))]
+        [System.Diagnostics.DebuggerStepThrough]
+        public void jb(object sender, EventArgs e)
+        {
+            ay c = default;
+            c.kh = this;
+            c.sender = sender;
+            c.e = e;
+            c.kg = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
+            c.kf = -1;
+            System.Runtime.CompilerServices.AsyncVoidMethodBuilder f = c.kg;
+            f.Start<au.ay>(ref c);
+        }
+
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(au.az))]
+        [System.Diagnostics.DebuggerStepThrough]
+        public void jc(object sender, EventArgs e)
+        {
+            az c = default;
+            c.km = this;
+            c.sender = sender;
+            c.e = e;
+            c.kl = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
+            c.kk = -1;
+            System.Runtime.CompilerServices.AsyncVoidMethodBuilder f = c.kl;
+            f.Start<au.az>(ref c);
+        }
+
+        [System.Diagnostics.DebuggerStepThrough]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(au.ba))]
+        public void jd(object sender, EventArgs e)
+        {
+            ba c = default;
+            c.ks = this;
+            c.sender = sender;
+            c.e = e;
+            c.kr = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
+            c.kq = -1;
+            System.Runtime.CompilerServices.AsyncVoidMethodBuilder f = c.kr;
+            f.Start<au.ba>(ref c);
+        }
+
+        [System.Diagnostics.DebuggerStepThrough]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(au.bb))]
+        public void je(object sender, EventArgs e)
+        {
+            bb c = default;
+            c.kx = this;
+            c.sender = sender;
+            c.e = e;
+            c.kw = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
+            c.kv = -1;
+            System.Runtime.CompilerServices.AsyncVoidMethodBuilder f = c.kw;
+            f.Start<au.bb>(ref c);
+        }
+
+        [System.Diagnostics.DebuggerStepThrough]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(au.bc))]
+        public void jf(object sender, EventArgs e)
+        {
+            bc c = default;
+            c.lc = this;
+            c.sender = sender;
+            c.e = e;
+            c.lb = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
+            c.la = -1;
+            System.Runtime.CompilerServices.AsyncVoidMethodBuilder f = c.lb;
+            f.Start<au.bc>(ref c);
+        }
+
+        [System.Diagnostics.DebuggerStepThrough]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(au.bd))]
+        public void jg(object sender, EventArgs e)
+        {
+            bd c = default;
+            c.lh = this;
+            c.sender = sender;
+            c.e = e;
+            c.lg = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
+            c.lf = -1;
+            System.Runtime.CompilerServices.AsyncVoidMethodBuilder f = c.lg;
+            f.Start<au.bd>(ref c);
+        }
+
+        public void jh(object sender, EventArgs e)
+        {
+            // Ignored while an action is busy or pending, so the attachments of a message in
+            // flight cannot change.
+            if (actionBusy || pendingAction != "") return;
+            try
+            {
+                using (OpenFileDialog picker = new OpenFileDialog { Filter = AttachmentFilter })
+                {
+                    if (picker.ShowDialog(it.window) != DialogResult.OK) return;
+                    // The cap is checked after the picker closes, so a fourth choice is refused
+                    // with the message placed in hint.
+                    if (messageImages.Count >= 3) throw new Exception("每条消息最多3个附件");
+                    System.Collections.Generic.Dictionary<string, object> image = iv.ir.ReadAttachment(picker.FileName);
+                    messageImages.Add(image);
+                    hint.Text = "待发送附件：" + messageImages.Count + " 个";
+                }
+            }
+            catch (Exception x)
+            {
+                hint.Text = x.Message;
+            }
+        }
+
+        public void ji(object sender, EventArgs e)
+        {
+            if (actionBusy || pendingAction != "") return;
+            // Clears only unsent attachments. Typed text in input is left as it is.
+            messageImages.Clear();
+            hint.Text = "待发附件已清空";
+        }
+
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(au.be))]
+        [System.Diagnostics.DebuggerStepThrough]
+        public void jj(object sender, EventArgs e)
+        {
+            be c = default;
+            c.lm = this;
+            c.sender = sender;
+            c.e = e;
+            c.ll = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
+            c.lk = -1;
+            System.Runtime.CompilerServices.AsyncVoidMethodBuilder f = c.ll;
+            f.Start<au.be>(ref c);
+        }
+
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(au.bf))]
+        [System.Diagnostics.DebuggerStepThrough]
+        public void jk(object sender, EventArgs e)
+        {
+            bf c = default;
+            c.lu = this;
+            c.sender = sender;
+            c.e = e;
+            c.lt = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
+            c.ls = -1;
+            System.Runtime.CompilerServices.AsyncVoidMethodBuilder f = c.lt;
+            f.Start<au.bf>(ref c);
+        }
+
+        public void jl(object sender, FormClosedEventArgs e)
+        {
+            // The timer is stopped before it is disposed so no further Tick runs. The gallery's
+            // images are then released through the form.
+            poll.Stop();
+            poll.Dispose();
+            iv.ir.DisposeReportImages(gallery);
+        }
+    }
+}
