@@ -22,7 +22,7 @@ public sealed partial class AgentForm : Form
     /// Fetches report id, builds the conversation window around it and blocks in ShowDialog until
     /// the user closes it; SetBusy wraps the whole run so the main form stays locked meanwhile.
     /// </summary>
-    async Task ViewReportDetails(string id)
+    async Task OpenReportDetail(string id)
     {
         // Returns at once while another busy operation runs or when no id was given, so two detail
         // windows can never be opened together.
@@ -321,7 +321,7 @@ public sealed partial class AgentForm : Form
                         // Neither call is awaited: render updates r later, and LoadReports returns
                         // at once if a history load is already running.
                         render();
-                        LoadReports();
+                        LoadHistory();
                     }
                     catch(Exception ex)
                     {
@@ -380,7 +380,7 @@ public sealed partial class AgentForm : Form
                         messageImages.Clear();
                         DisposeReportImages(gallery);
                         render();
-                        LoadReports();
+                        LoadHistory();
                     }
                     catch(Exception ex){MessageBox.Show(window,"消息尚未送达："+ex.Message+"\r\n已保留刚才输入的文字，可修改后再次发送。","发送未完成",MessageBoxButtons.OK,MessageBoxIcon.Exclamation);}
                     finally
@@ -401,7 +401,7 @@ public sealed partial class AgentForm : Form
                 reopen.Click+=async delegate(object g,EventArgs a){await act("reopen");};
                 // Ignored while a request runs, so a refresh cannot overwrite r in the middle of
                 // an action.
-                refresh.Click+=delegate(object g,EventArgs a){if(!actionBusy){render();LoadReports();}};
+                refresh.Click+=delegate(object g,EventArgs a){if(!actionBusy){render();LoadHistory();}};
                 Button addMessageImage=new Button{Text="添加沟通附件",Width=140,Height=40};
                 Button clearMessageImages=new Button{Text="清空待发附件",Width=140,Height=40};
                 // Uploads each picked file in turn and adds its result to messageImages. A file
@@ -599,7 +599,7 @@ public sealed partial class AgentForm : Form
     /// Loads page historyPageNumber of this computer's reports into the history grid and sets the
     /// paging buttons.
     /// </summary>
-    async Task LoadReports()
+    async Task LoadHistory()
     {
         // Returns at once if a load is running, so callers can start it without awaiting.
         if(loadingHistory) return;

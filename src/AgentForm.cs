@@ -32,7 +32,7 @@ public sealed partial class AgentForm : Form {
         // for-loop variable, every button would call ShowPage(3), which is outside ShowPage's
         // three-entry arrays. Buttons are stacked 54 px apart from y = 136, and their order must
         // match the page indexes 0 to 2.
-        for (var i = 0; i < items.Length; i++) { int n = i; var b = UiButton(items[i], false, () => { ShowPage(n); return Task.FromResult(0); }); b.Location = new Point(16, 136 + i * 54); b.Size = new Size(164, 44); b.TextAlign = ContentAlignment.MiddleLeft; b.Padding = new Padding(16, 0, 0, 0); nav.Controls.Add(b); navButtons.Add(b); }
+        for (var i = 0; i < items.Length; i++) { int n = i; var b = UiButton(items[i], false, () => { if (n == 1) return LoadPageAsync(); ShowPage(n); return Task.FromResult(0); }); b.Location = new Point(16, 136 + i * 54); b.Size = new Size(164, 44); b.TextAlign = ContentAlignment.MiddleLeft; b.Padding = new Padding(16, 0, 0, 0); nav.Controls.Add(b); navButtons.Add(b); }
         nav.Controls.Add(new Label { Text = "客户服务 Agent  0.7.3\n按电脑独立绑定", Dock = DockStyle.Bottom, Height = 64, Padding = new Padding(20, 8, 0, 0), ForeColor = Color.FromArgb(156, 184, 202) });
         var main = new Panel { Dock = DockStyle.Fill, Padding = new Padding(28, 0, 28, 0) };
         var header = new Panel { Dock = DockStyle.Top, Height = 112 };
@@ -118,7 +118,7 @@ public sealed partial class AgentForm : Form {
         var actionBar = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = true };
         annotationButton = UiAction("标记", false, AnnotatePicture);
         photosList.SelectedIndexChanged += (_, __) => UpdateAnnotationState();
-        actionBar.Controls.AddRange(new Control[] { UiButton("区域截图", false, () => CaptureRegion()), UiAction("添加附件", false, AddPicture), annotationButton, UiAction("查看附件", false, Preview), UiAction("移除", false, RemovePicture) });
+        actionBar.Controls.AddRange(new Control[] { UiButton("区域截图", false, () => CaptureAndAnnotateAsync()), UiAction("添加附件", false, AddPicture), annotationButton, UiAction("查看附件", false, Preview), UiAction("移除", false, RemovePicture) });
         // Overrides UiButton's default 160×40 size so that all five attachment actions fit in the
         // 144 px row and wrap if needed.
         foreach (Control btn in actionBar.Controls) { btn.Width = 118; btn.Height = 38; btn.Margin = new Padding(0, 0, 8, 8); }
@@ -144,7 +144,7 @@ public sealed partial class AgentForm : Form {
         var actions = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(18, 16, 18, 12), Margin = new Padding(0, 12, 0, 0) };
         var rightActions = new FlowLayoutPanel { Dock = DockStyle.Right, Width = 352 };
         // The submit button starts disabled.
-        submitButton = UiButton("提交问题", true, Submit); submitButton.Width = 180; submitButton.Enabled = false; rightActions.Controls.Add(submitButton);
+        submitButton = UiButton("提交问题", true, SubmitClicked); submitButton.Width = 180; submitButton.Enabled = false; rightActions.Controls.Add(submitButton);
         var clear = UiAction("清空内容", false, NewReport); clear.Width = 148; rightActions.Controls.Add(clear);
         actions.Controls.Add(rightActions);
         // SendToBack moves the hint to the back of the docking order, so it fills only the space
@@ -182,7 +182,7 @@ public sealed partial class AgentForm : Form {
         // The credential is masked with the system password character.
         t.Controls.Add(UiLabel("设备绑定凭据"), 0, 4); token.Dock = DockStyle.Fill; token.UseSystemPasswordChar = true; t.Controls.Add(token, 0, 5);
         var row = new FlowLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(0, 12, 0, 0) };
-        row.Controls.Add(UiButton("核对并保存绑定", true, Bind)); row.Controls.Add(UiButton("检查连接", false, Probe)); row.Controls.Add(UiButton("申请绑定", false, ApplyEnrollment)); t.Controls.Add(row, 0, 6);
+        row.Controls.Add(UiButton("核对并保存绑定", true, ActivateCore)); row.Controls.Add(UiButton("检查连接", false, Probe)); row.Controls.Add(UiButton("申请绑定", false, RequestEnrollment)); t.Controls.Add(row, 0, 6);
         t.Controls.Add(UiLabel("凭据由服务人员签发，绑定指定客户、电脑名称与接单人。\n不要在多台电脑上共用同一凭据。升级会保留本机绑定和加密草稿。\n报障记录只显示当前电脑提交的问题。"), 0, 7);
     }
     private void BuildHistory() {
@@ -202,8 +202,8 @@ public sealed partial class AgentForm : Form {
         var pages = new FlowLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(0, 8, 0, 0) };
         // The page index is changed before the reload, so LoadHistory fetches the new page. This
         // handler sets no lower or upper bound.
-        previousPage = UiButton("上一页", false, async () => { --historyPageIndex; await LoadHistory(); });
-        nextPage = UiButton("下一页", false, async () => { ++historyPageIndex; await LoadHistory(); });
+        previousPage = UiButton("上一页", false, async () => { --historyPageNumber; await LoadHistory(); });
+        nextPage = UiButton("下一页", false, async () => { ++historyPageNumber; await LoadHistory(); });
         refreshHistory = UiButton("刷新进度", true, LoadHistory);
         pages.Controls.AddRange(new Control[] { previousPage, nextPage, refreshHistory });
         t.Controls.Add(pages, 0, 2);
@@ -243,29 +243,7 @@ public sealed partial class AgentForm : Form {
     private void StartEnrollmentPolling() {
         try { if (File.Exists(EnrollmentPath())) enrollment = json.Deserialize<Dictionary<string, object>>(Decrypt(File.ReadAllBytes(EnrollmentPath()))); } catch { status.Text = "绑定申请读取失败，请联系服务人员核对"; }
         enrollmentTimer = new Timer { Interval = 20000 };
-        enrollmentTimer.Tick += async (s, e) => {
-            if (enrollment == null) return;
-            try {
-                // Sends this computer's device_id and reads only the first returned record. Any
-                // failure, including an empty result, falls into the silent catch below. Because
-                // the enrollment is still held in that case, the request is retried on the next
-                // tick.
-                var result = json.Deserialize<List<Dictionary<string, object>>>(await Http(origin.Text + "/api/method/raldato_crm.support_api.check_device_enrollment", null, "POST", new Dictionary<string, string> { { "device_id", deviceId } }, true));
-                var record = result[0]; var state = Convert.ToString(record["status"]);
-                if (state == "pending") { status.Text = "正在申请绑定，请等待服务人员在服务器中核对"; return; }
-                // Any state other than "pending" ends the request. The saved file is deleted,
-                // enrollment is cleared and the timer stops, whether the request was approved,
-                // expired or rejected.
-                File.Delete(EnrollmentPath()); enrollment = null; enrollmentTimer.Stop();
-                if (state == "approved") {
-                    // The trailing slash is trimmed so that appending "/api/..." paths does not
-                    // produce "//". The issued credential is saved and the history page is loaded
-                    // at once.
-                    origin.Text = Convert.ToString(record["origin"]).TrimEnd('/'); token.Text = Convert.ToString(record["token"]); save(); ShowPage(1); status.Text = "申请已通过，设备绑定中…"; await LoadHistory();
-                } else if (state == "expired") { status.Text = "绑定申请已过期"; }
-                else { status.Text = "绑定申请已拒绝"; }
-            } catch (Exception) { }
-        };
+        enrollmentTimer.Tick += async (s, e) => await CheckEnrollment();
         enrollmentTimer.Start();
         FormClosed += (s, e) => { enrollmentTimer.Stop(); enrollmentTimer.Dispose(); };
     }

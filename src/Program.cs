@@ -117,7 +117,7 @@ public sealed partial class AgentForm : Form {
                 // the next poll takes the acknowledge-only path above.
                 AtomicWrite(EnrollmentPath(), Encrypt(json.Serialize(enrollment)));
                 token.Text = issuedToken;
-                await Bind();
+                await ActivateCore();
                 poll["action"] = "ack";
                 await Api("POST", "/api/v1/desktop-enrollment", json.Serialize(poll), false, null);
                 File.Delete(EnrollmentPath()); enrollment = null;
@@ -134,7 +134,7 @@ public sealed partial class AgentForm : Form {
         finally { enrollmentBusy = false; }
     }
 
-    async Task CheckRemote() {
+    async Task PollRemote() {
         // Remote polling runs only once a bound token exists and no other poll or busy operation
         // is in progress.
         if (remotePolling || busy || boundToken == "") return;
