@@ -1,10 +1,10 @@
 /*
  * Opens one support report in a modal chat window, lets the user act on it, and refreshes the
- * paged history grid of this computer's reports. ViewReportDetails builds the window at run time
+ * paged history grid of this computer's reports. OpenReportDetail builds the window at run time
  * and keeps the report dictionary r as the state its handlers share. The act delegate and the
  * reply handler keep pendingAction, pendingKey and pendingBody, build a JSON request body and send
  * it to the matching report endpoint. After a successful request they re-read the report through
- * render and reload the history grid through LoadReports. A five-second timer re-reads the report,
+ * render and reload the history grid through LoadHistory. A five-second timer re-reads the report,
  * rebuilds the gallery through LoadReportImages when the attachment id list changes, and marks
  * technician replies read.
  */
@@ -318,7 +318,7 @@ public sealed partial class AgentForm : Form
                             window.Close();
                             return;
                         }
-                        // Neither call is awaited: render updates r later, and LoadReports returns
+                        // Neither call is awaited: render updates r later, and LoadHistory returns
                         // at once if a history load is already running.
                         render();
                         LoadHistory();

@@ -116,6 +116,7 @@ public sealed partial class AgentForm : Form {
         }
         using (var view = new Form { Text = "查看附件 · " + item["filename"], Size = new Size(1000, 740), StartPosition = FormStartPosition.CenterParent })
         using (var picture = new PictureBox { Image = Picture(item), Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom }) {
+            view.KeyPreview = true; view.KeyDown += (_, e) => { if (e.KeyCode == Keys.Escape) view.Close(); };
             view.Controls.Add(picture); view.ShowDialog(this); picture.Image.Dispose();
         }
     }

@@ -3,7 +3,7 @@
  * RequestEnrollment collects the applicant's details once, builds an enrollment record carrying a
  * random id and proof, stores it encrypted, submits it, and then hands off to CheckEnrollment.
  * CheckEnrollment polls with that id and proof, and after approval it saves the issued token,
- * binds, and acknowledges. CheckRemote looks for a session, asks the user to accept or decline a
+ * binds, and acknowledges. PollRemote looks for a session, asks the user to accept or decline a
  * new request, and keeps a status window with a disconnect button while the session is live. The
  * enrollmentBusy and remotePolling flags stop overlapping polls, and the shared busy flag pauses
  * both workflows.
