@@ -122,12 +122,13 @@ public sealed partial class AgentForm : Form {
     }
     private void RemovePicture() { photos.Remove(SelectedPhoto()); PhotosChanged(); }
 
-    private void PhotosChanged() {
+    private void PhotosChanged() { ShowPhotos(); SaveDraft(); }
+    private void ShowPhotos() {
         photosList.Items.Clear();
         foreach (var item in photos) photosList.Items.Add(item["filename"]);
         attachmentHeading.Text = "截图与文件 · " + photos.Count + " / 5";
         attachmentEmpty.Visible = photos.Count == 0;
-        UpdateAnnotationState(); SaveDraft();
+        UpdateAnnotationState();
     }
     private void NewReport() { ResetReport(); status.Text = "内容已清空，可以填写新的问题。"; }
     /// <summary>Starts a new report: text, attachments and the last submission's record are cleared.</summary>
@@ -150,7 +151,7 @@ public sealed partial class AgentForm : Form {
             photos = ((IEnumerable)draft["attachments"]).Cast<Dictionary<string, object>>().ToList();
             submittedPayload = Convert.ToString(draft["submittedPayload"]); reportId = Convert.ToString(draft["reportId"]);
             draftScope = Convert.ToString(draft["draftScope"]); dueDate = Convert.ToString(draft["dueDate"]);
-            PhotosChanged();
+            ShowPhotos();
         } catch (Exception ex) { ResetReport(); status.Text = "草稿读取失败：" + ex.Message; }
     }
 

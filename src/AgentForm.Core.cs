@@ -162,7 +162,7 @@ public sealed partial class AgentForm : Form {
         if (!DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out time)) return text;
         return time.AddHours(8).ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
     }
-    private static string JsonStr(string text) { string quoted = new JavaScriptSerializer().Serialize(text ?? ""); return quoted.Substring(1, quoted.Length - 2); }
+    private string JsonStr(string text) { string quoted = json.Serialize(text ?? ""); return quoted.Substring(1, quoted.Length - 2); }
     private string JsonList(List<Dictionary<string, object>> list) { return json.Serialize(list); }
     [DllImport("dwmapi.dll")] private static extern int DwmFlush();
 

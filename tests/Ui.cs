@@ -53,24 +53,12 @@ static class Ui {
         };
         timer.Start();
     }
-    /// <summary>Answers the next message box with the button of that text, and keeps what it said.</summary>
-    public static void AnswerMessage(string button, List<string> said = null) {
-        Answer(form => {
-            if (form.GetType().Name != "MessageBoxForm") return false;
-            said?.Add(string.Join(" ", All(form).Select(c => c.Text)) + " " + form.Text);
-            All(form).OfType<Button>().First(b => b.Text == button).PerformClick();
-            return true;
-        });
-    }
     public static IEnumerable<Control> All(Control root) {
         foreach (Control c in root.Controls) { yield return c; foreach (var d in All(c)) yield return d; }
     }
     public static Button Button(Control root, string text) { return All(root).OfType<Button>().First(b => b.Text == text); }
     public static T Get<T>(object target, string name) {
         return (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
-    }
-    public static void Set(object target, string name, object value) {
-        target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
     }
     /// <summary>Runs the built program with args and returns its exit code and output.</summary>
     public static Tuple<int, string> Exe(params string[] args) {
