@@ -106,8 +106,11 @@ public sealed partial class AgentForm : Form {
         }
         int index = photosList.SelectedIndex; PhotosChanged(); photosList.SelectedIndex = index;
     }
+    // Also the list's double-click handler, so a failure goes to the status line instead of escaping.
     private void Preview() {
-        var item = SelectedPhoto();
+        try { ShowAttachment(SelectedPhoto()); } catch (Exception ex) { Fail(ex.Message); }
+    }
+    private void ShowAttachment(Dictionary<string, object> item) {
         if (!IsImage(item)) {
             string copy = Path.Combine(Path.GetTempPath(), Convert.ToString(item["filename"]));
             File.WriteAllBytes(copy, Convert.FromBase64String(Convert.ToString(item["content"])));
