@@ -49,6 +49,8 @@ public sealed partial class AgentForm : Form {
         this.home = home ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CustomerServiceAgent");
         Directory.CreateDirectory(this.home);
         BuildUi();
+        // Mono does not grow the grid's rows to their padded text as AutoSizeRowsMode asks, so each row starts one line tall.
+        historyGrid.RowTemplate.Height = 44;
         try {
             string saved = Path.Combine(this.home, "binding.json");
             if (File.Exists(saved)) {

@@ -21,6 +21,8 @@ using System.Windows.Forms;
 using System.Web.Script.Serialization;
 
 public static class Program {
+  // The service the network modes call; AGENT_CRM_ORIGIN points them elsewhere, such as the stand-in.
+  static readonly string Service = (Environment.GetEnvironmentVariable("AGENT_CRM_ORIGIN") ?? "https://crm.support.example").TrimEnd('/');
   [STAThread] public static int Main(string[] args) {
     try {
       Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
@@ -62,7 +64,7 @@ public static class Program {
         using (HttpClient h=new HttpClient(new HttpClientHandler { AllowAutoRedirect=false })) {
           h.Timeout=TimeSpan.FromSeconds(30);
           h.DefaultRequestHeaders.Add("X-CRM-Device-Token", AgentForm.Decrypt(File.ReadAllBytes(args[1])));
-          HttpResponseMessage r=h.GetAsync("https://crm.support.example/api/v1/desktop-support/reports").GetAwaiter().GetResult();
+          HttpResponseMessage r=h.GetAsync(Service+"/api/v1/desktop-support/reports").GetAwaiter().GetResult();
           r.EnsureSuccessStatusCode();
           var payload=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(r.Content.ReadAsStringAsync().GetAwaiter().GetResult());
           Console.WriteLine("PASS: cloud device history, count="+payload["total"]);
@@ -83,22 +85,22 @@ public static class Program {
         using(HttpClient h=new HttpClient(new HttpClientHandler { AllowAutoRedirect=false })) {
           // The Idempotency-Key is set as a default header, so both POSTs below send the same key.
           h.Timeout=TimeSpan.FromSeconds(30); h.DefaultRequestHeaders.Add("X-CRM-Device-Token",token); h.DefaultRequestHeaders.Add("Idempotency-Key",Guid.NewGuid().ToString());
-          HttpResponseMessage b=h.GetAsync("https://crm.support.example/api/v1/desktop-support/binding").GetAwaiter().GetResult(); b.EnsureSuccessStatusCode(); Console.WriteLine("BIND "+b.Content.ReadAsStringAsync().GetAwaiter().GetResult());
+          HttpResponseMessage b=h.GetAsync(Service+"/api/v1/desktop-support/binding").GetAwaiter().GetResult(); b.EnsureSuccessStatusCode(); Console.WriteLine("BIND "+b.Content.ReadAsStringAsync().GetAwaiter().GetResult());
           string id=null;
           // The first POST stores its task_id, and the second must return that same id or the run
           // fails, because one key must map to one task.
           for(int attempt=0;attempt<2;attempt++) { // second submission proves idempotency
-            HttpResponseMessage r=h.PostAsync("https://crm.support.example/api/v1/desktop-support/reports",new StringContent(body,Encoding.UTF8,"application/json")).GetAwaiter().GetResult();
+            HttpResponseMessage r=h.PostAsync(Service+"/api/v1/desktop-support/reports",new StringContent(body,Encoding.UTF8,"application/json")).GetAwaiter().GetResult();
             string val=r.Content.ReadAsStringAsync().GetAwaiter().GetResult(); Console.WriteLine("SUBMIT "+(int)r.StatusCode+" "+val); r.EnsureSuccessStatusCode();
             var doc=serializer.Deserialize<Dictionary<string,object>>(val); string current=Convert.ToString(doc["task_id"]); if(id!=null && id!=current) throw new Exception("Duplicate task created"); id=current;
           }
-          HttpResponseMessage read=h.GetAsync("https://crm.support.example/api/v1/desktop-support/reports/"+id).GetAwaiter().GetResult(); read.EnsureSuccessStatusCode(); Console.WriteLine("READ "+read.Content.ReadAsStringAsync().GetAwaiter().GetResult());
+          HttpResponseMessage read=h.GetAsync(Service+"/api/v1/desktop-support/reports/"+id).GetAwaiter().GetResult(); read.EnsureSuccessStatusCode(); Console.WriteLine("READ "+read.Content.ReadAsStringAsync().GetAwaiter().GetResult());
         }
         return 0;
       }
       // The probe sends no token and never checks the status code, so it prints the code and body
       // for both paths even when a request fails.
-      if (args.Length > 0 && args[0]=="--probe") { ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12; using(HttpClient h=new HttpClient(new HttpClientHandler { AllowAutoRedirect=false })){h.Timeout=TimeSpan.FromSeconds(20);foreach(string p in new[]{"/api/v1/health","/api/v1/desktop-support/binding"}){HttpResponseMessage r=h.GetAsync("https://crm.support.example"+p).GetAwaiter().GetResult();Console.WriteLine(p+" "+(int)r.StatusCode+" "+r.Content.ReadAsStringAsync().GetAwaiter().GetResult());}} return 0; }
+      if (args.Length > 0 && args[0]=="--probe") { ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12; using(HttpClient h=new HttpClient(new HttpClientHandler { AllowAutoRedirect=false })){h.Timeout=TimeSpan.FromSeconds(20);foreach(string p in new[]{"/api/v1/health","/api/v1/desktop-support/binding"}){HttpResponseMessage r=h.GetAsync(Service+p).GetAwaiter().GetResult();Console.WriteLine(p+" "+(int)r.StatusCode+" "+r.Content.ReadAsStringAsync().GetAwaiter().GetResult());}} return 0; }
       // The Global prefix makes the mutex machine-wide across sessions; created is false when
       // another process already holds it.
       bool created; using (Mutex mutex=new Mutex(true,"Global\\ValbeRo-SingleInstance",out created)) {

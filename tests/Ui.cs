@@ -44,15 +44,25 @@ static class Ui {
             Application.DoEvents(); Thread.Sleep(10);
         }
     }
+    public static T Wait<T>(System.Threading.Tasks.Task<T> task) { Until(() => task.IsCompleted); return task.GetAwaiter().GetResult(); }
     /// <summary>Answers, once, the first open form other than the main one for which answer returns true.</summary>
     public static void Answer(Func<Form, bool> answer) {
         var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (s, e) => {
+            timer.Stop();
             foreach (var form in Application.OpenForms.Cast<Form>().ToList())
-                if (!(form is AgentForm) && form.Visible && answer(form)) { timer.Stop(); timer.Dispose(); return; }
+                if (!(form is AgentForm) && form.Visible && answer(form)) { timer.Dispose(); return; }
+            timer.Start();
         };
         timer.Start();
     }
+    /// <summary>The text of a message box, or "" for any other form.</summary>
+    public static string Message(Form form) {
+        var field = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+        return field == null ? "" : (string)field.GetValue(form);
+    }
+    /// <summary>Answers, once, the message box whose text holds part, with the button named reply.</summary>
+    public static void Reply(string part, string reply) { Answer(f => { if (!Message(f).Contains(part)) return false; Button(f, reply).PerformClick(); return true; }); }
     public static IEnumerable<Control> All(Control root) {
         foreach (Control c in root.Controls) { yield return c; foreach (var d in All(c)) yield return d; }
     }
