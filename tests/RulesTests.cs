@@ -33,7 +33,7 @@ public class RulesTests {
 
     [Fact]
     public void ApiDerivesOneKeyPerRequestAndRaisesTheServersStatus() {
-        int port = new Random().Next(20000, 40000);
+        int port = Crm.FreePort();
         var keys = new List<string>(); var tokens = new List<string>();
         using (var listener = new HttpListener()) {
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
@@ -54,15 +54,14 @@ public class RulesTests {
                 using (var form = new AgentForm(Ui.NewHome(), true)) {
                     Ui.Get<TextBox>(form, "origin").Text = " http://127.0.0.1:" + port + "/ ";
                     Ui.Get<TextBox>(form, "token").Text = "device-token";
-                    Func<Task<Dictionary<string, object>>, Dictionary<string, object>> wait = task => { Ui.Until(() => task.IsCompleted); return task.GetAwaiter().GetResult(); };
-                    Assert.Equal("T-1", wait(form.Api("POST", "/ok", "{\"a\":1}", true))["task_id"]);
-                    wait(form.Api("POST", "/ok", "{\"a\":1}", false));
-                    wait(form.Api("POST", "/ok", "{\"a\":2}", false));
-                    wait(form.Api("POST", "/ok", "{\"a\":2}", false, "given-key"));
-                    wait(form.Api("GET", "/ok", null, false));
-                    var bad = Assert.Throws<CrmHttpException>(() => wait(form.Api("GET", "/bad", null, true)));
+                    Assert.Equal("T-1", Ui.Wait(form.Api("POST", "/ok", "{\"a\":1}", true))["task_id"]);
+                    Ui.Wait(form.Api("POST", "/ok", "{\"a\":1}", false));
+                    Ui.Wait(form.Api("POST", "/ok", "{\"a\":2}", false));
+                    Ui.Wait(form.Api("POST", "/ok", "{\"a\":2}", false, "given-key"));
+                    Ui.Wait(form.Api("GET", "/ok", null, false));
+                    var bad = Assert.Throws<CrmHttpException>(() => Ui.Wait(form.Api("GET", "/bad", null, true)));
                     Assert.Equal(422, bad.Status); Assert.Equal("标题不能为空", bad.Message);
-                    Assert.Equal(302, Assert.Throws<CrmHttpException>(() => wait(form.Api("GET", "/moved", null, true))).Status);
+                    Assert.Equal(302, Assert.Throws<CrmHttpException>(() => Ui.Wait(form.Api("GET", "/moved", null, true))).Status);
                 }
             });
             listener.Stop();

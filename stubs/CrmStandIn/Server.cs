@@ -38,7 +38,7 @@ namespace CrmStandIn {
 
     sealed class Report {
         public Device Device; public bool Hidden;
-        public Dictionary<string, object> Fields = new Dictionary<string, object>();
+        public Dictionary<string, object> Fields;
         public List<Dictionary<string, object>> Files = new List<Dictionary<string, object>>();
         public List<string> Log = new List<string>();
     }
@@ -172,8 +172,7 @@ namespace CrmStandIn {
             var report = new Report { Device = device };
             report.Files.AddRange(attachments.Select(File));
             string id = "BZ-" + (++lastReport).ToString("D4", CultureInfo.InvariantCulture);
-            foreach (var pair in new Dictionary<string, object> { { "task_id", id }, { "title", Text(body, "title") }, { "status", "待处理" }, { "progress", "已提交 · 等待接单" }, { "created_at", Now() }, { "accepted_by_name", null }, { "accepted_at", null }, { "result", null }, { "latest_staff_message", null }, { "problem", Text(body, "problem") }, { "due_date", Text(body, "due_date") }, { "client_version", Text(body, "client_version") }, { "customer_feedback_status", "等待技术人员接单" }, { "latest_completion", null } })
-                report.Fields[pair.Key] = pair.Value;
+            report.Fields = new Dictionary<string, object> { { "task_id", id }, { "title", Text(body, "title") }, { "status", "待处理" }, { "progress", "已提交 · 等待接单" }, { "created_at", Now() }, { "accepted_by_name", null }, { "accepted_at", null }, { "result", null }, { "latest_staff_message", null }, { "problem", Text(body, "problem") }, { "due_date", Text(body, "due_date") }, { "client_version", Text(body, "client_version") }, { "customer_feedback_status", "等待技术人员接单" }, { "latest_completion", null } };
             reports.Add(report);
             return new Dictionary<string, object> { { "task_id", id }, { "status", "待处理" } };
         }
