@@ -59,9 +59,9 @@ public sealed partial class AgentForm : Form
                 Button withdraw=new Button{Text="撤回报障",Width=120,Height=40};
                 Button cancel=new Button{Text="申请取消",Width=120,Height=40};
                 Button hide=new Button{Text="隐藏记录",Width=120,Height=40};
-                // Re-reads the report and redraws the text area; it is an async delegate, so
-                // callers start it without waiting and later code may still see the previous r.
-                Action render=async delegate
+                // Re-reads the report and redraws the text area; an action awaits it, so the
+                // button states set afterwards follow the report's new status.
+                Func<Task> render=async delegate
                 {
                     try
                     {
@@ -131,6 +131,8 @@ public sealed partial class AgentForm : Form
                             panel.Controls.Add(new Label{Text="具体说明",Width=220,Height=32,ForeColor=Muted});
                             panel.Controls.Add(comments);
                             cancelForm.Controls.Add(panel);cancelForm.Controls.Add(submit);cancelForm.Controls.Add(close);
+                            // The panel that fills the dialog was added first, so it lay over the buttons.
+                            panel.SendToBack();
                             // Puts the two buttons side by side at the bottom right. Example: with
                             // a client width of 544, left is 544-24-100-12-140=268, above 24, so
                             // submit sits at x 268 and close at 380. When the window is too
@@ -215,6 +217,7 @@ public sealed partial class AgentForm : Form
                             panel.Controls.Add(new Label{Text="继续沟通（可改写）",Width=220,Height=32,ForeColor=Muted});
                             panel.Controls.Add(continueComposer);
                             reopenForm.Controls.Add(panel);reopenForm.Controls.Add(submit);reopenForm.Controls.Add(close);
+                            panel.SendToBack();
                             // Same bottom-right layout rule as the cancel dialog.
                             int left=Math.Max(24,reopenForm.ClientSize.Width-24-close.Width-12-submit.Width);
                             submit.Top=reopenForm.ClientSize.Height-54; if(left>24) submit.Left=left;else{submit.Left=24;submit.Top=reopenForm.ClientSize.Height-108;}
@@ -236,7 +239,7 @@ public sealed partial class AgentForm : Form
                             // characters after "title":" and ends before ","description":". With
                             // no pending edit, the report's own title is used.
                             TextBox editTitle=new TextBox{Width=560,MaxLength=120,Text=(alreadyRecorded&&pendingKey.IndexOf("\"title\":\"")>=0?pendingKey.Substring(pendingKey.IndexOf("\"title\":\"")+9,pendingKey.IndexOf("\",\"description\":\"",pendingKey.IndexOf("\"title\":\"")+9)-(pendingKey.IndexOf("\"title\":\"")+9)):Convert.ToString(r["title"]))};
-                            TextBox editDescription=new TextBox{Multiline=true,ScrollBars=ScrollBars.Vertical,Width=560,Height=220,Text=alreadyRecorded?pendingBody:Convert.ToString(r["description"])};
+                            TextBox editDescription=new TextBox{Multiline=true,ScrollBars=ScrollBars.Vertical,Width=560,Height=220,Text=alreadyRecorded?Convert.ToString(json.Deserialize<Dictionary<string,object>>(pendingKey)["description"]):Convert.ToString(r["description"])};
                             Button save=new Button{Text="保存编辑",Width=140,Height=42,Anchor=AnchorStyles.Bottom|AnchorStyles.Right};
                             Button close=new Button{Text="关闭",Width=100,Height=42,Anchor=AnchorStyles.Bottom|AnchorStyles.Right};
                             // Needs a non-empty title and description. The body asks the server to
@@ -247,6 +250,7 @@ public sealed partial class AgentForm : Form
                             close.Click+=delegate(object closeSender,EventArgs closeArgs){editForm.DialogResult=DialogResult.Cancel;editForm.Close();};
                             panel.Controls.AddRange(new Control[]{note,new Label{Text="简短标题",Width=200,Height=32,ForeColor=Muted},editTitle,new Label{Text="问题描述",Width=200,Height=32,ForeColor=Muted},editDescription});
                             editForm.Controls.Add(panel);editForm.Controls.Add(save);editForm.Controls.Add(close);
+                            panel.SendToBack();
                             // Same bottom-right layout rule as the other dialogs.
                             int left=Math.Max(24,editForm.ClientSize.Width-24-close.Width-12-save.Width);
                             save.Top=editForm.ClientSize.Height-54; if(left>24) save.Left=left;else{save.Left=24;save.Top=editForm.ClientSize.Height-108;}
@@ -268,7 +272,7 @@ public sealed partial class AgentForm : Form
                         if(pendingAction!=action||pendingKey!="task:"+Convert.ToString(r["task_id"])||pendingBody!="")
                         {
                             pendingAction=action;
-                            pendingKey="task:"+Convert.ToString(r["task_id"]);
+                            if(action!="edit") pendingKey="task:"+Convert.ToString(r["task_id"]);
                             if(action=="state")
                             {
                                 // The confirm button puts this exact phrase at the start of the
@@ -311,16 +315,17 @@ public sealed partial class AgentForm : Form
                         // next try.
                         pendingAction="";pendingKey="";pendingBody="";
                         // A hidden or withdrawn report no longer belongs in this window, so it is
-                        // marked read and closed instead of refreshed.
+                        // marked read and closed instead of refreshed, and the history drops it.
                         if(action=="hide"||action=="withdraw")
                         {
                             MarkChatRead(id,r);
+                            actionBusy=false;LoadHistory();
                             window.Close();
                             return;
                         }
-                        // Neither call is awaited: render updates r later, and LoadHistory returns
+                        // render is awaited so that finally sees the new status; LoadHistory returns
                         // at once if a history load is already running.
-                        render();
+                        await render();
                         LoadHistory();
                     }
                     catch(Exception ex)
@@ -373,13 +378,13 @@ public sealed partial class AgentForm : Form
                     {
                         EnsureBound();
                         await Api("PATCH","/api/v1/desktop-support/reports/"+Uri.EscapeDataString(id)+"/comments",pendingBody,true);
-                        // On success the input, the pending attachments and the gallery are
-                        // cleared before the report is read again.
+                        // On success the input and the pending attachments are cleared, and the
+                        // report and its gallery are read again.
                         pendingAction="";pendingKey="";pendingBody="";
                         input.Text="";
                         messageImages.Clear();
-                        DisposeReportImages(gallery);
-                        render();
+                        await render();
+                        await LoadReportImages(window,gallery,id,r);
                         LoadHistory();
                     }
                     catch(Exception ex){MessageBox.Show(window,"消息尚未送达："+ex.Message+"\r\n已保留刚才输入的文字，可修改后再次发送。","发送未完成",MessageBoxButtons.OK,MessageBoxIcon.Exclamation);}

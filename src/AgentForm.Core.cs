@@ -64,7 +64,7 @@ public sealed partial class AgentForm : Form {
         RestoreDraft();
         problem.Leave += (_, __) => SaveDraft();
         FormClosing += (_, __) => SaveDraft();
-        FormClosed += (_, __) => tray.Dispose();
+        FormClosed += (_, __) => { tray.Dispose(); remoteRuntime.Dispose(); };
         if (test) return;
         StartRemotePolling(); StartEnrollmentPolling();
         var inbox = new Timer { Interval = 30000 };
@@ -113,7 +113,8 @@ public sealed partial class AgentForm : Form {
         using (var response = await http.SendAsync(request)) {
             string text = await response.Content.ReadAsStringAsync();
             if (!response.IsSuccessStatusCode) throw new CrmHttpException((int)response.StatusCode, ServerMessage(text, response));
-            return text.Trim() == "" ? new Dictionary<string, object>() : json.Deserialize<Dictionary<string, object>>(text);
+            // DeserializeObject gives arrays as object[], as the report window reads them.
+            return text.Trim() == "" ? new Dictionary<string, object>() : (Dictionary<string, object>)json.DeserializeObject(text);
         }
     }
     private string ServerMessage(string text, HttpResponseMessage response) {
