@@ -5,7 +5,9 @@
  * issuing device tokens, deciding enrollment requests, accepting, answering and completing
  * reports, and requesting remote sessions. Every body and answer is JSON; a refusal answers
  * {"message": …} with its status.
- *   mono CrmStandIn.exe [port]        (port 8765 when none is given)
+ *   mono CrmStandIn.exe [port] [--engine file]
+ * The port is 8765 when none is given; with --engine, the binding answer carries the file's SHA-256
+ * as the remote-control engine that the device may start.
  */
 using System;
 using System.Collections.Generic;
@@ -23,7 +25,8 @@ using System.Web.Script.Serialization;
 namespace CrmStandIn {
     public static class Program {
         public static int Main(string[] args) {
-            var server = new Server(args.Length > 0 ? int.Parse(args[0]) : 8765);
+            int engine = Array.IndexOf(args, "--engine");
+            var server = new Server(args.Length > 0 && engine != 0 ? int.Parse(args[0]) : 8765) { EnginePath = engine >= 0 ? args[engine + 1] : null };
             server.Start();
             Console.WriteLine("CRM stand-in listening on " + server.Origin + " (staff verbs under /staff/)");
             Thread.Sleep(Timeout.Infinite);
@@ -57,6 +60,8 @@ namespace CrmStandIn {
         readonly Dictionary<string, Tuple<string, int, object>> replies = new Dictionary<string, Tuple<string, int, object>>();
         int lastDevice, lastReport, lastFile, lastSession;
         public readonly string Origin;
+        /// <summary>The remote-control engine file whose SHA-256 the binding answer carries; null for none.</summary>
+        public string EnginePath;
 
         public Server(int port) { Origin = "http://127.0.0.1:" + port; listener.Prefixes.Add(Origin + "/"); listener.Prefixes.Add("http://localhost:" + port + "/"); }
 
@@ -135,7 +140,11 @@ namespace CrmStandIn {
         object Device(Device device, string method, string path, string page, Dictionary<string, object> body, ref int status) {
             string route = method + " " + path;
             Match m;
-            if (route == "GET binding") return new Dictionary<string, object> { { "customer_name", device.Customer }, { "device_name", device.Name }, { "device_id", device.Id }, { "expires_at", Time(device.Expires) } };
+            if (route == "GET binding") {
+                var answer = new Dictionary<string, object> { { "customer_name", device.Customer }, { "device_name", device.Name }, { "device_id", device.Id }, { "expires_at", Time(device.Expires) } };
+                if (EnginePath != null) using (var sha = SHA256.Create()) answer["remote_engine_sha256"] = string.Concat(sha.ComputeHash(System.IO.File.ReadAllBytes(EnginePath)).Select(b => b.ToString("x2")));
+                return answer;
+            }
             if (route == "POST activation") {
                 string installation = Text(body, "installation_id");
                 if (installation == "") throw new Refusal(422, "缺少安装编号");
@@ -270,6 +279,7 @@ namespace CrmStandIn {
                 else if (m.Groups[2].Value == "reply") {
                     if (Text(body, "message").Trim() == "") throw new Refusal(422, "需要 message");
                     report.Log.Add("技术人员 " + staff + " " + Clock() + "：" + Text(body, "message"));
+                    if (body.ContainsKey("files")) report.Files.AddRange(((System.Collections.IEnumerable)body["files"]).Cast<Dictionary<string, object>>().Select(File));
                     report.Fields["latest_staff_message"] = Now() + " " + staff + "：" + Text(body, "message");
                     report.Fields["customer_feedback_status"] = "技术人员已经回复";
                 } else if (m.Groups[2].Value == "complete") {
