@@ -16,6 +16,8 @@ sealed class Crm : IDisposable {
     static readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
     readonly CrmStandIn.Server server = new CrmStandIn.Server(FreePort());
     public string Origin { get { return server.Origin; } }
+    /// <summary>The engine file whose SHA-256 the binding answer carries.</summary>
+    public string Engine { set { server.EnginePath = value; } }
     public Crm() { server.Start(); }
     public void Dispose() { server.Dispose(); }
 
