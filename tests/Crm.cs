@@ -33,6 +33,8 @@ sealed class Crm : IDisposable {
         if (!response.IsSuccessStatusCode) throw new InvalidOperationException((int)response.StatusCode + " " + answer["message"]);
         return answer;
     }
+    /// <summary>The entry at index of a list in a staff answer.</summary>
+    public static Dictionary<string, object> Item(object list, int index) { return (Dictionary<string, object>)((System.Collections.ArrayList)list)[index]; }
     public string Token(string customer, string device) { return (string)Staff("tokens", new { customer, device })["token"]; }
 
     /// <summary>Fills the settings page with origin and token and clicks 核对并保存绑定.</summary>

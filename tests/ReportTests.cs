@@ -31,7 +31,8 @@ public class ReportTests {
         var attachments = files.Select(f => new { filename = f, content = Convert.ToBase64String(f.EndsWith(".png") ? Png() : Encoding.UTF8.GetBytes(f)) });
         Ui.Wait(form.Api("POST", "/api/v1/desktop-support/reports", json.Serialize(new { title, problem = title + "，请协助", attachments }), true));
     }
-    static string Last(Crm crm, string id) { return (string)((ArrayList)crm.Staff("reports/" + id)["log"]).Cast<object>().Last(); }
+    /// <summary>The conversation the stand-in recorded for report id.</summary>
+    static List<string> Log(Crm crm, string id) { return ((ArrayList)crm.Staff("reports/" + id)["log"]).Cast<string>().ToList(); }
 
     /// <summary>Clicks row of 我的报障, runs body in the report window once its text has loaded, then closes it.</summary>
     static void Open(AgentForm form, int row, Action<Form> body) {
@@ -135,8 +136,8 @@ public class ReportTests {
                     send.PerformClick();
                     Ui.Until(() => Input(window).Text == "" && Gallery(window).Controls.OfType<PictureBox>().Count() == 1);
                 });
-                Assert.Matches("^客户 .+：指示灯红色闪烁 \\[图片 1 张文件 ID：F1\\]$", Last(crm, "BZ-0001"));
-                Assert.Equal("error.png", ((Dictionary<string, object>)((ArrayList)crm.Staff("reports/BZ-0001")["attachments"])[0])["filename"]);
+                Assert.Matches("^客户 .+：指示灯红色闪烁 \\[图片 1 张文件 ID：F1\\]$", Log(crm, "BZ-0001").Last());
+                Assert.Equal("error.png", Crm.Item(crm.Staff("reports/BZ-0001")["attachments"], 0)["filename"]);
             }
         });
     }
@@ -166,7 +167,7 @@ public class ReportTests {
                     Assert.Equal("取消申请必须填写说明。", refusal);
                     Assert.Equal("发送消息 确认已解决", Enabled(window));
                 });
-                Assert.EndsWith(" 取消：已经自行解决 · 已在本地解决", Last(crm, "BZ-0001"));
+                Assert.EndsWith(" 取消：已经自行解决 · 已在本地解决", Log(crm, "BZ-0001").Last());
                 History(form);
                 Assert.Equal("【已编辑】打印机卡纸 客户取消", Cell(form, 0, 0) + " " + Cell(form, 0, 1));
             }
@@ -205,7 +206,7 @@ public class ReportTests {
                 });
                 var hidden = crm.Staff("reports/BZ-0001");
                 Assert.Equal(new object[] { "已关闭", true }, new[] { hidden["status"], hidden["hidden"] });
-                Assert.Contains(" 重新打开：我已经确认：问题仍然没有解决", string.Join("\n", ((ArrayList)hidden["log"]).Cast<string>()));
+                Assert.Contains(" 重新打开：我已经确认：问题仍然没有解决", string.Join("\n", Log(crm, "BZ-0001")));
                 Ui.Until(() => Ui.Get<DataGridView>(form, "historyGrid").Rows.Count == 1);
                 Assert.Equal("扫描仪无法启动", Cell(form, 0, 0));
 
@@ -250,7 +251,7 @@ public class ReportTests {
                     Ui.Until(() => Display(window).Text.StartsWith("【已编辑】打印机卡纸"));
                     Assert.Equal(new[] { "打印机卡纸", "纸盒二卡纸" }, kept);
                 });
-                var log = ((ArrayList)crm.Staff("reports/BZ-0001")["log"]).Cast<string>().ToList();
+                var log = Log(crm, "BZ-0001");
                 Assert.Equal(2, log.Count);
                 Assert.EndsWith("：仍然卡纸", log[0]);
                 Assert.EndsWith(" 编辑了问题：【已编辑】打印机卡纸", log[1]);

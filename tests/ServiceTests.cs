@@ -1,6 +1,5 @@
 // The jobs that talk to the CRM, run against the stand-in through the form's own buttons and timers.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -11,7 +10,6 @@ using Xunit;
 public class ServiceTests {
     const string Customer = "华东精密制造有限公司";
     static Label Status(AgentForm form) { return Ui.Get<Label>(form, "status"); }
-    static Dictionary<string, object> Item(object list, int index) { return (Dictionary<string, object>)((ArrayList)list)[index]; }
 
     /// <summary>Fills the 申请绑定 dialog empty, then with a company of digits, then as given; returns the refusals shown.</summary>
     static List<string> Apply(AgentForm form, string company) {
@@ -114,7 +112,7 @@ public class ServiceTests {
                     Ui.Until(() => Status(form).Text == "绑定申请等待审核。");
                     Assert.Equal(new[] { "请填写所有申请信息", "请填写真实单位名称，不能仅填数字" }, refusals);
                     Assert.True(File.Exists(Path.Combine(home, "enrollment.bin")));
-                    var request = Item(crm.Staff("enrollments")["records"], 0);
+                    var request = Crm.Item(crm.Staff("enrollments")["records"], 0);
                     Assert.Equal("pending", request["state"]);
                     Assert.Equal(Customer, request["company"]);
 
@@ -126,7 +124,7 @@ public class ServiceTests {
                     Assert.False(File.Exists(Path.Combine(home, "enrollment.bin")));
                     Assert.True(File.Exists(Path.Combine(home, "binding.json")));
                     Assert.Equal(Customer, Ui.Get<Label>(form, "binding").Text);
-                    Assert.Equal("acknowledged", Item(crm.Staff("enrollments")["records"], 0)["state"]);
+                    Assert.Equal("acknowledged", Crm.Item(crm.Staff("enrollments")["records"], 0)["state"]);
                     form.Close();
                 }
             }
@@ -145,7 +143,7 @@ public class ServiceTests {
                     foreach (var decision in new[] { "reject", "expire" }) {
                         Apply(form, Customer);
                         Ui.Until(() => Status(form).Text == "绑定申请等待审核。" && File.Exists(saved));
-                        crm.Staff("enrollments/" + Item(crm.Staff("enrollments")["records"], index++)["id"], new { decision });
+                        crm.Staff("enrollments/" + Crm.Item(crm.Staff("enrollments")["records"], index++)["id"], new { decision });
                         Ui.Get<Timer>(form, "enrollmentTimer").Interval = 200;
                         Ui.Until(() => !File.Exists(saved));
                         Assert.Equal(decision == "reject" ? "绑定申请已拒绝，请核对资料后重新申请。" : "申请已过期，请重新申请绑定。", Status(form).Text);
@@ -181,7 +179,7 @@ public class ServiceTests {
                 Assert.Empty(Ui.Get<List<Dictionary<string, object>>>(form, "photos"));
                 var report = crm.Staff("reports/BZ-0001");
                 Assert.Equal("打印机无法打印", report["title"]);
-                Assert.Equal("log.txt", Item(report["attachments"], 0)["filename"]);
+                Assert.Equal("log.txt", Crm.Item(report["attachments"], 0)["filename"]);
                 Assert.Throws<InvalidOperationException>(() => crm.Staff("reports/BZ-0002"));
             }
         });
