@@ -82,10 +82,10 @@ public sealed partial class AgentForm : Form
                     // the first post.
                     string requestId = pending != "" ? pending : Guid.NewGuid().ToString("N");
                     pending = requestId;
-                    // Built once: "value" holds title and problem serialized to a JSON string,
+                    // Built once: "value" holds title, problem and attachments serialized to a JSON string,
                     // nested inside the outer object with "value_type" set to "json". Once payload
                     // is set, later attempts send it verbatim.
-                    payload = payload != "" ? payload : JsonSerializer.Serialize(new Dictionary<string, object>{{"value",JsonSerializer.Serialize(new Dictionary<string, object>{{"title",name.Text.Trim()},{"problem",v}})},{"value_type","json"},{"filename",""},{"image",null}});
+                    payload = payload != "" ? payload : JsonSerializer.Serialize(new Dictionary<string, object>{{"value",JsonSerializer.Serialize(new Dictionary<string, object>{{"title",name.Text.Trim()},{"problem",v},{"attachments",images}})},{"value_type","json"},{"filename",""},{"image",null}});
                     await Post(Base + v1 + "reports/" + Uri.EscapeDataString(id) + "/update", new Dictionary<string, object>{{"request_id",requestId},{"payload",payload}});
                     MessageBox.Show(this, "已提交给启明审核。审核通过后才会更新，也可继续撤回报障。", "未接单报障");
                     Cursor = Cursors.Default;
