@@ -150,9 +150,10 @@ public class ReportTests {
                 Report(form, "打印机无法打印");
                 History(form);
                 Open(form, 0, window => {
-                    Dialog("编辑报障信息", f => { Ui.All(f).OfType<TextBox>().First().Text = "打印机卡纸"; return "保存编辑"; });
+                    Dialog("编辑报障信息", f => { var boxes = Ui.All(f).OfType<TextBox>().ToList(); boxes[0].Text = "打印机卡纸"; boxes[1].Text = "纸盒二卡纸"; return "保存编辑"; });
                     Ui.Button(window, "编辑问题").PerformClick();
                     Ui.Until(() => Display(window).Text.StartsWith("【已编辑】打印机卡纸\r\n状态：待处理"));
+                    Assert.StartsWith("【已编辑】打印机卡纸\r\n状态：待处理\r\n\r\n纸盒二卡纸\r\n\r\n客户 ", Display(window).Text);
                     Assert.Equal("发送消息 确认已解决 重新打开 刷新 编辑问题 撤回报障 申请取消 隐藏记录", Enabled(window));
 
                     string refusal = null;

@@ -217,6 +217,9 @@ namespace CrmStandIn {
                 case "PATCH information":
                     var item = ((System.Collections.IEnumerable)body["event_items"]).Cast<Dictionary<string, object>>().First();
                     report.Fields["title"] = Text(item, "message");
+                    // The device edits the description it was shown, which ends with the conversation.
+                    string description = Text(item, "description"), conversation = string.Concat(report.Log.Select(line => "\r\n\r\n" + line));
+                    report.Fields["problem"] = description.EndsWith(conversation) ? description.Substring(0, description.Length - conversation.Length) : description;
                     report.Log.Add("客户 " + Clock() + " 编辑了问题：" + Text(item, "message"));
                     break;
                 case "PATCH visibility": report.Hidden = Convert.ToBoolean(body["hidden"]); break;
