@@ -164,8 +164,8 @@ void EditSubmittedReport(object sender,EventArgs e){
   // The key and body are fixed on the first attempt, so a retry repeats the identical request.
   if(pending==""){pending=Guid.NewGuid().ToString();payload=json.Serialize(new Dictionary<string,object>{{"title",ReportTitle(text.Text)},{"client_name",name.Text},{"content",text.Text},{"attachments",images},{"receipt_revision",record["receipt_revision"]},{"record_revision",record["revision"]}});}
   // On success saving is cleared before closing so FormClosing allows it; a status below 500
-  // clears the key, while other failures keep it and lock the text.
-  saving=true;name.ReadOnly=text.ReadOnly=true;save.Enabled=add.Enabled=remove.Enabled=false;try{EnsureBound();await Api("POST","/api/v1/desktop-support/reports/"+id+"/edit",payload,true,pending);MessageBox.Show(dialog,"修改已保存，原有处理记录已保留。","保存成功");saving=false;dialog.DialogResult=DialogResult.OK;}catch(CrmHttpException ex){hint.Text=ex.Message;if(ex.Status<500){pending=payload="";hint.Text+="；请关闭并重新打开后核对最新内容";}}catch(Exception ex){hint.Text="结果未知，请点击保存重试："+ex.Message;}finally{if(saving){saving=false;name.ReadOnly=text.ReadOnly=pending!="";remove.Enabled=pending=="";add.Enabled=true;save.Enabled=true;}}
+  // clears the key, while other failures keep it and lock the text and attachments.
+  saving=true;name.ReadOnly=text.ReadOnly=true;save.Enabled=add.Enabled=remove.Enabled=false;try{EnsureBound();await Api("POST","/api/v1/desktop-support/reports/"+id+"/edit",payload,true,pending);MessageBox.Show(dialog,"修改已保存，原有处理记录已保留。","保存成功");saving=false;dialog.DialogResult=DialogResult.OK;}catch(CrmHttpException ex){hint.Text=ex.Message;if(ex.Status<500){pending=payload="";hint.Text+="；请关闭并重新打开后核对最新内容";}}catch(Exception ex){hint.Text="结果未知，请点击保存重试："+ex.Message;}finally{if(saving){saving=false;name.ReadOnly=text.ReadOnly=pending!="";add.Enabled=remove.Enabled=pending=="";save.Enabled=true;}}
  };
  dialog.Controls.AddRange(new Control[]{hint,new Label{Text="姓名",Left=78,Top=50,Width=40},name,new Label{Text="问题描述",Left=38,Top=86,Width=40},text,new Label{Text="添加图片",Left=60,Top=282,Width=64},list,add,remove,save});dialog.ShowDialog(this);
  }

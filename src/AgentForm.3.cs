@@ -104,16 +104,16 @@ public sealed partial class AgentForm : Form
                 }
                 catch (Exception x)
                 {
-                    // On failure the inputs come back with their text intact. pending and payload
-                    // stay set for the next attempt.
+                    // On failure the inputs keep their text intact. pending and payload stay set
+                    // for the next attempt, so only save comes back while they are set.
                     MessageBox.Show(this, "保存未完成：" + x.Message, "已保留您填写的内容");
                     Cursor = Cursors.Default;
                     saving = false;
                     save.Enabled = true;
-                    add.Enabled = true;
-                    remove.Enabled = true;
-                    name.Enabled = true;
-                    text.Enabled = true;
+                    add.Enabled = pending == "";
+                    remove.Enabled = pending == "";
+                    name.Enabled = pending == "";
+                    text.Enabled = pending == "";
                 }
             };
             row.Controls.AddRange(new Control[]{add,remove,save});
