@@ -80,7 +80,7 @@ public sealed partial class AgentForm : Form
                     catch(Exception error){if(!window.IsDisposed) hint.Text="未能刷新："+error.Message;}
                 };
                 // Shared by act and the reply handler: the current action, a key naming the task
-                // or chat it targets, and the request body. They are cleared only after a
+                // or chat it targets, and the request body or typed message. They are cleared only after a
                 // successful request, so on failure the user can retry from what was entered.
                 string pendingAction="", pendingKey="", pendingBody="";
                 // True while a request or upload runs; it blocks window closing, refresh clicks
@@ -371,13 +371,13 @@ public sealed partial class AgentForm : Form
                     // text is resolved or the report is completed and a technician name is
                     // present; otherwise it is false for resolved text and true for anything else.
                     // images is sent only when the list is not empty.
-                    pendingBody="{\"latest_task_id\":\""+(r.ContainsKey("recorded_event_task_id")&&r["recorded_event_task_id"]!=null&&Convert.ToString(r["recorded_event_task_id"]).Length>0?Convert.ToString(r["recorded_event_task_id"]):Convert.ToString(r["task_id"]))+"\",\"title\":\""+JsonStr(isResolved?"客户反馈：已解决":((string.Compare(Convert.ToString(r["status"]),"已完成",StringComparison.Ordinal)==0||r.ContainsKey("accepted_by_name")&&r["accepted_by_name"]!=null)?"客户补充沟通":"客户反馈：未解决"))+"\",\"event_type\":\""+(isResolved?"customer_confirmed_resolved":"feedback")+"\",\"event_message\":\""+JsonStr(input.Text+imageNote)+"\",\"context\":{\"customer_effect\":\""+(isResolved?"resolved":"not_resolved")+"\",\"before_photo\":"+(display.Text.IndexOf("现场环境侧面照片")>=0&&imageJson!="[]"?"true":"false")+"}"+(imageJson!="[]"?",\"images\":"+imageJson:"")+",\"open_related_task\":"+(((isResolved||string.Compare(Convert.ToString(r["status"]),"已完成",StringComparison.Ordinal)==0)&&r.ContainsKey("accepted_by_name")&&r["accepted_by_name"]!=null)?"true":((isResolved)?"false":"true"))+"}";
+                    string body="{\"latest_task_id\":\""+(r.ContainsKey("recorded_event_task_id")&&r["recorded_event_task_id"]!=null&&Convert.ToString(r["recorded_event_task_id"]).Length>0?Convert.ToString(r["recorded_event_task_id"]):Convert.ToString(r["task_id"]))+"\",\"title\":\""+JsonStr(isResolved?"客户反馈：已解决":((string.Compare(Convert.ToString(r["status"]),"已完成",StringComparison.Ordinal)==0||r.ContainsKey("accepted_by_name")&&r["accepted_by_name"]!=null)?"客户补充沟通":"客户反馈：未解决"))+"\",\"event_type\":\""+(isResolved?"customer_confirmed_resolved":"feedback")+"\",\"event_message\":\""+JsonStr(input.Text+imageNote)+"\",\"context\":{\"customer_effect\":\""+(isResolved?"resolved":"not_resolved")+"\",\"before_photo\":"+(display.Text.IndexOf("现场环境侧面照片")>=0&&imageJson!="[]"?"true":"false")+"}"+(imageJson!="[]"?",\"images\":"+imageJson:"")+",\"open_related_task\":"+(((isResolved||string.Compare(Convert.ToString(r["status"]),"已完成",StringComparison.Ordinal)==0)&&r.ContainsKey("accepted_by_name")&&r["accepted_by_name"]!=null)?"true":((isResolved)?"false":"true"))+"}";
 
                     actionBusy=true;cancel.Enabled=reopen.Enabled=edit.Enabled=hide.Enabled=withdraw.Enabled=refresh.Enabled=reply.Enabled=false;
                     try
                     {
                         EnsureBound();
-                        await Api("PATCH","/api/v1/desktop-support/reports/"+Uri.EscapeDataString(id)+"/comments",pendingBody,true);
+                        await Api("PATCH","/api/v1/desktop-support/reports/"+Uri.EscapeDataString(id)+"/comments",body,true);
                         // On success the input and the pending attachments are cleared, and the
                         // report and its gallery are read again.
                         pendingAction="";pendingKey="";pendingBody="";

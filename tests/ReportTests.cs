@@ -239,6 +239,7 @@ public class ReportTests {
                     Ui.Button(window, "发送消息").PerformClick();
                     Ui.Until(() => told);
                     Assert.Equal("仍然卡纸", Input(window).Text);
+                    Input(window).Text = "";
                     Ui.Button(window, "发送消息").PerformClick();
                     Ui.Until(() => Input(window).Text == "" && Ui.Button(window, "编辑问题").Enabled);
 
