@@ -73,8 +73,9 @@ public sealed partial class AgentForm : Form {
                     // a 5xx status keeps it for an identical retry.
                     if (ex.Status < 500) pendingAction = pendingKey = pendingBody = "";
                 } catch (Exception ex) {
-                    // Any other error leaves the outcome unknown, so the pending state is kept.
-                    hint.Text = "结果尚未确认，请重试：" + ex.Message;
+                    // Any other error before the POST answered leaves the outcome unknown, so the
+                    // pending state is kept; one in the refetch comes after the action was saved.
+                    hint.Text = (pendingAction != "" ? "结果尚未确认，请重试：" : "操作已保存，刷新失败：") + ex.Message;
                 }
             } finally {
                 actionBusy = false;
