@@ -104,9 +104,13 @@ public sealed partial class AgentForm : Form {
         internal async void EditClicked(object sender, EventArgs e) {
             // Editing is refused while an action is running or awaiting retry.
             if (actionBusy || pendingAction != "") return;
-            await iv.ir.editUnacceptedReport(it.window, iv.id, iu.r);
-            iu.r = await iv.ir.Api("GET", "/api/v1/desktop-support/reports/" + iv.id, null, true, null);
-            render();
+            try {
+                await iv.ir.editUnacceptedReport(it.window, iv.id, iu.r);
+                iu.r = await iv.ir.Api("GET", "/api/v1/desktop-support/reports/" + iv.id, null, true, null);
+                render();
+            } catch (Exception ex) {
+                hint.Text = ex.Message;
+            }
         }
 
         internal async void ReplyClicked(object sender, EventArgs e) {
