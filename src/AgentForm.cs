@@ -63,7 +63,7 @@ public sealed partial class AgentForm : Form {
     private Button UiButton(string text, bool primary, Func<Task> action) {
         var b = new ServiceButton { Text = text, AutoSize = false, Size = new Size(160, 40), FlatStyle = FlatStyle.Flat, BackColor = primary ? Primary : Color.White, ForeColor = primary ? Color.White : ForeColor, Margin = new Padding(0, 0, 12, 0), Cursor = Cursors.Hand };
         b.FlatAppearance.BorderColor = primary ? Primary : Color.FromArgb(221, 226, 231);
-        b.Click += async (_, __) => { try { await action(); } catch (OperationCanceledException) { } catch (Exception e) when (e.Message != "cancelled") { Fail(e.Message); MessageBox.Show(e.Message, "客户服务 Agent", MessageBoxButtons.OK, MessageBoxIcon.Warning); } };
+        b.Click += async (_, __) => { try { await action(); } catch (OperationCanceledException) { } catch (Exception e) { if (e.Message != "cancelled") { Fail(e.Message); MessageBox.Show(e.Message, "客户服务 Agent", MessageBoxButtons.OK, MessageBoxIcon.Warning); } } };
         buttons.Add(b);
         return b;
     }
