@@ -338,8 +338,8 @@ public sealed partial class AgentForm : Form
                         if(!window.IsDisposed)
                         {
                             cancel.Enabled=(string.Compare(Convert.ToString(r["status"]),"待处理",StringComparison.Ordinal)==0);
-                            reopen.Enabled=hide.Enabled=withdraw.Enabled=refresh.Enabled=Convert.ToString(r["status"])!="已完成"&&Convert.ToString(r["status"])!="已取消";
-                            edit.Enabled=refresh.Enabled;
+                            hide.Enabled=withdraw.Enabled=edit.Enabled=Convert.ToString(r["status"])!="已完成"&&Convert.ToString(r["status"])!="已取消";
+                            reopen.Enabled=refresh.Enabled=Convert.ToString(r["status"])!="已取消";
                             reply.Enabled=true;
                         }
                     }
@@ -394,8 +394,8 @@ public sealed partial class AgentForm : Form
                         if(!window.IsDisposed)
                         {
                             cancel.Enabled=string.Compare(Convert.ToString(r["status"]),"待处理",StringComparison.Ordinal)==0;
-                            reopen.Enabled=hide.Enabled=withdraw.Enabled=refresh.Enabled=Convert.ToString(r["status"])!="已完成"&&Convert.ToString(r["status"])!="已取消";
-                            edit.Enabled=refresh.Enabled;
+                            hide.Enabled=withdraw.Enabled=edit.Enabled=Convert.ToString(r["status"])!="已完成"&&Convert.ToString(r["status"])!="已取消";
+                            reopen.Enabled=refresh.Enabled=Convert.ToString(r["status"])!="已取消";
                             reply.Enabled=true;
                         }
                     }

@@ -185,6 +185,10 @@ public class ReportTests {
                 crm.Staff("reports/BZ-0001/complete", new { summary = "已更换搓纸轮" });
                 History(form);
                 Open(form, 1, window => {
+                    Dialog("编辑报障信息", f => "保存编辑");
+                    Ui.Button(window, "编辑问题").PerformClick();
+                    Ui.Until(() => Display(window).Text.StartsWith("【已编辑】") && Ui.Button(window, "发送消息").Enabled);
+                    Assert.Equal("发送消息 确认已解决 重新打开 刷新", Enabled(window));
                     string prompt = null, notes = null;
                     Dialog("重新打开任务", f => {
                         var detail = Ui.All(f).OfType<TextBox>().First(t => t.ReadOnly);
