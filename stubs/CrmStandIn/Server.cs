@@ -216,6 +216,8 @@ namespace CrmStandIn {
                     break;
                 case "PATCH information":
                     var item = ((System.Collections.IEnumerable)body["event_items"]).Cast<Dictionary<string, object>>().First();
+                    string edited = Text(item, "message").StartsWith("【已编辑】") ? Text(item, "message").Substring("【已编辑】".Length) : Text(item, "message");
+                    using (var sha = SHA256.Create()) if (Text(item, "title_sha256") != string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(edited)).Select(b => b.ToString("x2")))) throw new Refusal(422, "标题校验不符");
                     report.Fields["title"] = Text(item, "message");
                     // The device edits the description it was shown, which ends with the conversation.
                     string description = Text(item, "description"), conversation = string.Concat(report.Log.Select(line => "\r\n\r\n" + line));
