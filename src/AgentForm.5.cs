@@ -236,10 +236,9 @@ public sealed partial class AgentForm : Form
                         {
                             FlowLayoutPanel panel=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,BackColor=Canvas};
                             Label note=new Label{Text="保存后将重新提交给厂方：【已编辑】+标题；如果上一条编辑尚未保存，这里会保留您之前的输入。",Width=560,Height=54,ForeColor=Muted};
-                            // Reads the title back out of the stored JSON key: it starts 9
-                            // characters after "title":" and ends before ","description":". With
-                            // no pending edit, the report's own title is used.
-                            TextBox editTitle=new TextBox{Width=560,MaxLength=120,Text=(alreadyRecorded&&pendingKey.IndexOf("\"title\":\"")>=0?pendingKey.Substring(pendingKey.IndexOf("\"title\":\"")+9,pendingKey.IndexOf("\",\"description\":\"",pendingKey.IndexOf("\"title\":\"")+9)-(pendingKey.IndexOf("\"title\":\"")+9)):Convert.ToString(r["title"]))};
+                            // Reads the title back out of the stored JSON key, unescaped like the
+                            // description. With no pending edit, the report's own title is used.
+                            TextBox editTitle=new TextBox{Width=560,MaxLength=120,Text=alreadyRecorded?Convert.ToString(json.Deserialize<Dictionary<string,object>>(pendingKey)["title"]):Convert.ToString(r["title"])};
                             TextBox editDescription=new TextBox{Multiline=true,ScrollBars=ScrollBars.Vertical,Width=560,Height=220,Text=alreadyRecorded?Convert.ToString(json.Deserialize<Dictionary<string,object>>(pendingKey)["description"]):Convert.ToString(r["description"])};
                             Button save=new Button{Text="保存编辑",Width=140,Height=42,Anchor=AnchorStyles.Bottom|AnchorStyles.Right};
                             Button close=new Button{Text="关闭",Width=100,Height=42,Anchor=AnchorStyles.Bottom|AnchorStyles.Right};

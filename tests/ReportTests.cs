@@ -248,19 +248,19 @@ public class ReportTests {
                     Ui.Until(() => Input(window).Text == "" && Ui.Button(window, "编辑问题").Enabled);
 
                     Ui.Reply("操作未完成：relay failed 503", "OK");
-                    Dialog("编辑报障信息", f => { var boxes = Ui.All(f).OfType<TextBox>().ToList(); boxes[0].Text = "打印机卡纸"; boxes[1].Text = "纸盒二卡纸"; return "保存编辑"; });
+                    Dialog("编辑报障信息", f => { var boxes = Ui.All(f).OfType<TextBox>().ToList(); boxes[0].Text = "打印机'纸盒二'卡纸"; boxes[1].Text = "纸盒二卡纸"; return "保存编辑"; });
                     Ui.Button(window, "编辑问题").PerformClick();
                     Ui.Until(() => Ui.Button(window, "编辑问题").Enabled);
                     string[] kept = null;
                     Dialog("编辑报障信息", f => { kept = Ui.All(f).OfType<TextBox>().Select(t => t.Text).ToArray(); return "保存编辑"; });
                     Ui.Button(window, "编辑问题").PerformClick();
-                    Ui.Until(() => Display(window).Text.StartsWith("【已编辑】打印机卡纸"));
-                    Assert.Equal(new[] { "打印机卡纸", "纸盒二卡纸" }, kept);
+                    Ui.Until(() => Display(window).Text.StartsWith("【已编辑】打印机'纸盒二'卡纸"));
+                    Assert.Equal(new[] { "打印机'纸盒二'卡纸", "纸盒二卡纸" }, kept);
                 });
                 var log = Log(crm, "BZ-0001");
                 Assert.Equal(2, log.Count);
                 Assert.EndsWith("：仍然卡纸", log[0]);
-                Assert.EndsWith(" 编辑了问题：【已编辑】打印机卡纸", log[1]);
+                Assert.EndsWith(" 编辑了问题：【已编辑】打印机'纸盒二'卡纸", log[1]);
             }
         });
     }
