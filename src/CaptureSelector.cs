@@ -16,7 +16,7 @@ public sealed class CaptureSelector : Form {
     // Min and max put the corners in order, so dragging in any direction gives a positive width
     // and height.
     MouseMove+=delegate(object s,MouseEventArgs e){ if(selecting){Selection=Rectangle.FromLTRB(Math.Min(start.X,e.X),Math.Min(start.Y,e.Y),Math.Max(start.X,e.X),Math.Max(start.Y,e.Y));Invalidate();}};
-    MouseUp+=delegate(object s,MouseEventArgs e){if(selecting){Selection=Rectangle.FromLTRB(Math.Min(start.X,e.X),Math.Min(start.Y,e.Y),Math.Max(start.X,e.X),Math.Max(start.Y,e.Y));}if(selecting&&Selection.Width>5&&Selection.Height>5){DialogResult=DialogResult.OK;Close();}};
+    MouseUp+=delegate(object s,MouseEventArgs e){if(selecting){Selection=Rectangle.FromLTRB(Math.Min(start.X,e.X),Math.Min(start.Y,e.Y),Math.Max(start.X,e.X),Math.Max(start.Y,e.Y));}if(selecting&&Selection.Width>5&&Selection.Height>5){DialogResult=DialogResult.OK;Close();}selecting=false;Invalidate();};
     KeyDown+=delegate(object s,KeyEventArgs e){if(e.KeyCode==Keys.Escape){DialogResult=DialogResult.Cancel;Close();}};
   }
   protected override void OnPaint(PaintEventArgs e) {
