@@ -263,7 +263,7 @@ public sealed partial class AgentForm : Form
                     // From here until finally, the window cannot close and the action buttons
                     // cannot start a second request.
                     actionBusy=true;
-                    cancel.Enabled=reopen.Enabled=edit.Enabled=hide.Enabled=withdraw.Enabled=refresh.Enabled=reply.Enabled=false;
+                    cancel.Enabled=confirm.Enabled=reopen.Enabled=edit.Enabled=hide.Enabled=withdraw.Enabled=refresh.Enabled=reply.Enabled=false;
                     try
                     {
                         EnsureBound();
@@ -341,6 +341,7 @@ public sealed partial class AgentForm : Form
                             hide.Enabled=withdraw.Enabled=edit.Enabled=Convert.ToString(r["status"])!="已完成"&&Convert.ToString(r["status"])!="已取消";
                             reopen.Enabled=refresh.Enabled=Convert.ToString(r["status"])!="已取消";
                             reply.Enabled=true;
+                            confirm.Enabled=true;
                         }
                     }
                 };
@@ -373,7 +374,7 @@ public sealed partial class AgentForm : Form
                     // images is sent only when the list is not empty.
                     string body="{\"latest_task_id\":\""+(r.ContainsKey("recorded_event_task_id")&&r["recorded_event_task_id"]!=null&&Convert.ToString(r["recorded_event_task_id"]).Length>0?Convert.ToString(r["recorded_event_task_id"]):Convert.ToString(r["task_id"]))+"\",\"title\":\""+JsonStr(isResolved?"客户反馈：已解决":((string.Compare(Convert.ToString(r["status"]),"已完成",StringComparison.Ordinal)==0||r.ContainsKey("accepted_by_name")&&r["accepted_by_name"]!=null)?"客户补充沟通":"客户反馈：未解决"))+"\",\"event_type\":\""+(isResolved?"customer_confirmed_resolved":"feedback")+"\",\"event_message\":\""+JsonStr(input.Text+imageNote)+"\",\"context\":{\"customer_effect\":\""+(isResolved?"resolved":"not_resolved")+"\",\"before_photo\":"+(display.Text.IndexOf("现场环境侧面照片")>=0&&imageJson!="[]"?"true":"false")+"}"+(imageJson!="[]"?",\"images\":"+imageJson:"")+",\"open_related_task\":"+(((isResolved||string.Compare(Convert.ToString(r["status"]),"已完成",StringComparison.Ordinal)==0)&&r.ContainsKey("accepted_by_name")&&r["accepted_by_name"]!=null)?"true":((isResolved)?"false":"true"))+"}";
 
-                    actionBusy=true;cancel.Enabled=reopen.Enabled=edit.Enabled=hide.Enabled=withdraw.Enabled=refresh.Enabled=reply.Enabled=false;
+                    actionBusy=true;cancel.Enabled=confirm.Enabled=reopen.Enabled=edit.Enabled=hide.Enabled=withdraw.Enabled=refresh.Enabled=reply.Enabled=false;
                     try
                     {
                         EnsureBound();
@@ -397,6 +398,7 @@ public sealed partial class AgentForm : Form
                             hide.Enabled=withdraw.Enabled=edit.Enabled=Convert.ToString(r["status"])!="已完成"&&Convert.ToString(r["status"])!="已取消";
                             reopen.Enabled=refresh.Enabled=Convert.ToString(r["status"])!="已取消";
                             reply.Enabled=true;
+                            confirm.Enabled=true;
                         }
                     }
                 };
