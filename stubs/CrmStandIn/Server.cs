@@ -142,7 +142,7 @@ namespace CrmStandIn {
             Match m;
             if (route == "GET binding") {
                 var answer = new Dictionary<string, object> { { "customer_name", device.Customer }, { "device_name", device.Name }, { "device_id", device.Id }, { "expires_at", Time(device.Expires) } };
-                if (EnginePath != null) using (var sha = SHA256.Create()) answer["remote_engine_sha256"] = string.Concat(sha.ComputeHash(System.IO.File.ReadAllBytes(EnginePath)).Select(b => b.ToString("x2")));
+                if (EnginePath != null) answer["remote_engine_sha256"] = Sha256(System.IO.File.ReadAllBytes(EnginePath));
                 return answer;
             }
             if (route == "POST activation") {
@@ -216,13 +216,13 @@ namespace CrmStandIn {
                     break;
                 case "PATCH information":
                     var item = ((System.Collections.IEnumerable)body["event_items"]).Cast<Dictionary<string, object>>().First();
-                    string edited = Text(item, "message").StartsWith("【已编辑】") ? Text(item, "message").Substring("【已编辑】".Length) : Text(item, "message");
-                    using (var sha = SHA256.Create()) if (Text(item, "title_sha256") != string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(edited)).Select(b => b.ToString("x2")))) throw new Refusal(422, "标题校验不符");
-                    report.Fields["title"] = Text(item, "message");
+                    string message = Text(item, "message");
+                    if (Text(item, "title_sha256") != Sha256(Encoding.UTF8.GetBytes(message.StartsWith("【已编辑】") ? message.Substring("【已编辑】".Length) : message))) throw new Refusal(422, "标题校验不符");
+                    report.Fields["title"] = message;
                     // The device edits the description it was shown, which ends with the conversation.
                     string description = Text(item, "description"), conversation = string.Concat(report.Log.Select(line => "\r\n\r\n" + line));
                     report.Fields["problem"] = description.EndsWith(conversation) ? description.Substring(0, description.Length - conversation.Length) : description;
-                    report.Log.Add("客户 " + Clock() + " 编辑了问题：" + Text(item, "message"));
+                    report.Log.Add("客户 " + Clock() + " 编辑了问题：" + message);
                     break;
                 case "PATCH visibility": report.Hidden = Convert.ToBoolean(body["hidden"]); break;
                 case "POST cancellation":
@@ -338,6 +338,7 @@ namespace CrmStandIn {
 
         static void Set(Report report, string status, string progress) { report.Fields["status"] = status; report.Fields["progress"] = status == "处理中" ? progress + " · " + report.Fields["accepted_by_name"] : progress; }
         static bool Live(Dictionary<string, object> session) { var state = Text(session, "state"); return state == "requested" || state == "accepted" || state == "connected"; }
+        static string Sha256(byte[] data) { using (var sha = SHA256.Create()) return string.Concat(sha.ComputeHash(data).Select(b => b.ToString("x2"))); }
         static string Text(Dictionary<string, object> map, string name) { object value; return map.TryGetValue(name, out value) && value != null ? Convert.ToString(value, CultureInfo.InvariantCulture) : ""; }
         static int Number(string text) { int value; return int.TryParse(text, out value) ? value : 1; }
         static string Time(DateTime utc) { return utc.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture); }
