@@ -169,7 +169,7 @@ public sealed partial class AgentForm : Form {
     private string JsonList(List<Dictionary<string, object>> list) { return json.Serialize(list); }
     [DllImport("dwmapi.dll")] private static extern int DwmFlush();
 
-    // Used only by editUnacceptedReport, which nothing reaches.
+    // Used only by EditUnacceptedReport, which nothing reaches.
     private JavaScriptSerializer JsonSerializer { get { return json; } }
     private string Base { get { return Root(); } }
     private const string v1 = "/api/v1/desktop-support/";

@@ -18,13 +18,13 @@ public sealed partial class AgentForm : Form
     /// "problem" keys. A null value shows as an empty box, and a missing key throws before the
     /// dialog appears. The returned task completes once the dialog has closed.
     /// </summary>
-    private async System.Threading.Tasks.Task editUnacceptedReport(System.Windows.Forms.Form parent, string id, System.Collections.Generic.Dictionary<string, object> record)
+    private async System.Threading.Tasks.Task EditUnacceptedReport(System.Windows.Forms.Form parent, string id, System.Collections.Generic.Dictionary<string, object> record)
     {
         // Created before the try so the finally can dispose it however the wiring or showing ends.
         Form dialog = new Form { Text = "编辑未接单报障", Size = new System.Drawing.Size(760, 640), StartPosition = FormStartPosition.CenterParent, Font = Font, Padding = new Padding(20), BackColor = Canvas };
         try
         {
-            TextBox name = new TextBox { Dock = DockStyle.Top, Text = Convert.ToString(record["title"]), MaxLength = 160 };
+            TextBox title = new TextBox { Dock = DockStyle.Top, Text = Convert.ToString(record["title"]), MaxLength = 160 };
             TextBox text = new TextBox { Dock = DockStyle.Fill, Multiline = true, ScrollBars = ScrollBars.Vertical, Text = Convert.ToString(record["problem"]), MaxLength = 1800 };
             System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>> images = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>();
             ListBox list = new ListBox { Dock = DockStyle.Bottom, Height = 90 };
@@ -43,7 +43,7 @@ public sealed partial class AgentForm : Form
             // The three-attachment cap is checked only after a file is chosen, so a fourth pick is
             // refused with its message shown in hint. ReadAttachment failures are shown there too.
             // images and list grow together, which keeps their indexes aligned.
-            add.Click += delegate(object s, EventArgs e) { try { using (OpenFileDialog picker = new OpenFileDialog { Filter = AttachmentFilter }) { if (picker.ShowDialog(dialog) == DialogResult.OK) { if (images.Count >= 3) throw new Exception("每条消息最多3个附件"); images.Add(ReadAttachment(picker.FileName)); list.Items.Add(picker.FileName); } } } catch (Exception x) { hint.Text = x.Message; } };
+            add.Click += delegate(object s, EventArgs e) { try { using (OpenFileDialog picker = new OpenFileDialog { Filter = AttachmentFilter }) { if (picker.ShowDialog(dialog) == DialogResult.OK) { if (images.Count >= 3) throw new Exception("每条消息最多3个附件"); images.Add(ReadAttachment(picker.FileName)); list.Items.Add(picker.FileName); } } } catch (Exception ex) { hint.Text = ex.Message; } };
             // Depends on images and list sharing indexes. With nothing selected, SelectedIndex is
             // -1 and nothing is removed.
             remove.Click += delegate(object s, EventArgs e) { if (list.SelectedIndex >= 0) { images.RemoveAt(list.SelectedIndex); list.Items.RemoveAt(list.SelectedIndex); } };
@@ -54,9 +54,8 @@ public sealed partial class AgentForm : Form
                 {
                     return;
                 }
-                 System.Collections.Generic.Dictionary<string, object> item = record;
-                string v = text.Text.Trim();
-                if (name.Text.Trim() == "" || v == "")
+                string problemText = text.Text.Trim();
+                if (title.Text.Trim() == "" || problemText == "")
                 {
                     MessageBox.Show(this, "标题与问题不能为空", "未接单报障");
                     return;
@@ -64,7 +63,7 @@ public sealed partial class AgentForm : Form
                 // Nothing changed and nothing attached, so the dialog closes without a request.
                 // Only the edited values are trimmed: a stored title "Printer" against a typed "
                 // Printer " still counts as unchanged.
-                if (Convert.ToString(item["title"]) == name.Text.Trim() && Convert.ToString(item["problem"]) == v && images.Count == 0)
+                if (Convert.ToString(record["title"]) == title.Text.Trim() && Convert.ToString(record["problem"]) == problemText && images.Count == 0)
                 {
                     dialog.Close();
                     return;
@@ -75,7 +74,7 @@ public sealed partial class AgentForm : Form
                     save.Enabled = false;
                     add.Enabled = false;
                     remove.Enabled = false;
-                    name.Enabled = false;
+                    title.Enabled = false;
                     text.Enabled = false;
                     // The first attempt fixes the request id, and any later attempt in the same
                     // dialog repeats it. A retry after a failure therefore carries the same id as
@@ -85,7 +84,7 @@ public sealed partial class AgentForm : Form
                     // Built once: "value" holds title, problem and attachments serialized to a JSON string,
                     // nested inside the outer object with "value_type" set to "json". Once payload
                     // is set, later attempts send it verbatim.
-                    payload = payload != "" ? payload : JsonSerializer.Serialize(new Dictionary<string, object>{{"value",JsonSerializer.Serialize(new Dictionary<string, object>{{"title",name.Text.Trim()},{"problem",v},{"attachments",images}})},{"value_type","json"},{"filename",""},{"image",null}});
+                    payload = payload != "" ? payload : JsonSerializer.Serialize(new Dictionary<string, object>{{"value",JsonSerializer.Serialize(new Dictionary<string, object>{{"title",title.Text.Trim()},{"problem",problemText},{"attachments",images}})},{"value_type","json"},{"filename",""},{"image",null}});
                     await Post(Base + v1 + "reports/" + Uri.EscapeDataString(id) + "/update", new Dictionary<string, object>{{"request_id",requestId},{"payload",payload}});
                     MessageBox.Show(this, "已提交给启明审核。审核通过后才会更新，也可继续撤回报障。", "未接单报障");
                     Cursor = Cursors.Default;
@@ -95,32 +94,32 @@ public sealed partial class AgentForm : Form
                     save.Enabled = true;
                     add.Enabled = true;
                     remove.Enabled = true;
-                    name.Enabled = true;
+                    title.Enabled = true;
                     text.Enabled = true;
                     dialog.Close();
                     // History reloads only after the post succeeded and the dialog has been
                     // closed.
                     await LoadHistory();
                 }
-                catch (Exception x)
+                catch (Exception ex)
                 {
                     // On failure the inputs keep their text intact. pending and payload stay set
                     // for the next attempt, so only save comes back while they are set.
-                    MessageBox.Show(this, "保存未完成：" + x.Message, "已保留您填写的内容");
+                    MessageBox.Show(this, "保存未完成：" + ex.Message, "已保留您填写的内容");
                     Cursor = Cursors.Default;
                     saving = false;
                     save.Enabled = true;
                     add.Enabled = pending == "";
                     remove.Enabled = pending == "";
-                    name.Enabled = pending == "";
+                    title.Enabled = pending == "";
                     text.Enabled = pending == "";
                 }
             };
             row.Controls.AddRange(new Control[]{add,remove,save});
-            // WinForms docks controls from the last added to the first. name takes the top, then
+            // WinForms docks controls from the last added to the first. title takes the top, then
             // hint, row and list stack at the bottom, and text, added first, fills whatever space
             // remains.
-            dialog.Controls.Add(text); dialog.Controls.Add(list); dialog.Controls.Add(row); dialog.Controls.Add(hint); dialog.Controls.Add(name);
+            dialog.Controls.Add(text); dialog.Controls.Add(list); dialog.Controls.Add(row); dialog.Controls.Add(hint); dialog.Controls.Add(title);
             dialog.ShowDialog(parent);
         }
         finally
@@ -133,12 +132,12 @@ public sealed partial class AgentForm : Form
     /// <summary>
     /// Holds the header panel and its settings button so a resize handler can reach both.
     /// </summary>
-    private sealed class ad
+    private sealed class HeaderLayout
     {
         public Panel header;
         public Button settingsLink;
-        public AgentForm hf;
-        public ad()
+        public AgentForm form;
+        public HeaderLayout()
         {
         }
 
@@ -146,14 +145,14 @@ public sealed partial class AgentForm : Form
         /// Keeps settingsLink 170 px in from the header's right edge; a 900 px header puts it at
         /// Left 730.
         /// </summary>
-        public void hg(object sender, EventArgs e) => settingsLink.Left = header.Width - 170;
+        public void HeaderResized(object sender, EventArgs e) => settingsLink.Left = header.Width - 170;
     }
 
-    private sealed class ae
+    private sealed class NavItem
     {
-        public ad hh;
+        public HeaderLayout layout;
         public int n;
-        public ae()
+        public NavItem()
         {
         }
 
@@ -161,21 +160,21 @@ public sealed partial class AgentForm : Form
         /// Switches to page n. Only page 1 also reloads history, and the returned task completes
         /// after that reload.
         /// </summary>
-        public async System.Threading.Tasks.Task hi()
+        public async System.Threading.Tasks.Task Open()
         {
-            hh.hf.ShowPage(n);
+            layout.form.ShowPage(n);
             if (n == 1)
             {
-                await hh.hf.LoadHistory();
+                await layout.form.LoadHistory();
             }
         }
     }
 
-    private sealed class ag
+    private sealed class TaskHandler
     {
-        public AgentForm ho;
+        public AgentForm form;
         public Func<System.Threading.Tasks.Task> action;
-        public ag()
+        public TaskHandler()
         {
         }
 
@@ -183,23 +182,23 @@ public sealed partial class AgentForm : Form
         /// Lets a Task-returning action serve as an event handler. Any exception's message goes to
         /// the owner's status label instead of leaving the async void method.
         /// </summary>
-        public async void hp(object s, EventArgs e)
+        public async void Handle(object s, EventArgs e)
         {
             try
             {
                 await action();
             }
-            catch (Exception c)
+            catch (Exception ex)
             {
-                ho.status.Text = c.Message;
+                form.status.Text = ex.Message;
             }
         }
     }
 
-    private sealed class ai
+    private sealed class SyncAction
     {
         public Action action;
-        public ai()
+        public SyncAction()
         {
         }
 
@@ -208,19 +207,19 @@ public sealed partial class AgentForm : Form
         /// Func&lt;Task&gt; is expected. An exception from action is thrown directly rather than
         /// stored in the task.
         /// </summary>
-        public System.Threading.Tasks.Task hv()
+        public System.Threading.Tasks.Task Run()
         {
             action.Invoke();
             return System.Threading.Tasks.Task.FromResult<int>(0);
         }
     }
 
-    private sealed class aj
+    private sealed class PhotoTip
     {
         public ToolTip fileTip;
         public int tipIndex;
-        public AgentForm hw;
-        public aj()
+        public AgentForm form;
+        public PhotoTip()
         {
         }
 
@@ -229,15 +228,15 @@ public sealed partial class AgentForm : Form
         /// an empty tip. tipIndex skips SetToolTip while the pointer stays on one row, so the tip
         /// is not reset on every move. Rows of photosList must match photos by index.
         /// </summary>
-        public void hx(object sender, MouseEventArgs e)
+        public void MouseMoved(object sender, MouseEventArgs e)
         {
-            int c = hw.photosList.IndexFromPoint(e.Location);
-            if (c == tipIndex) return;
-            tipIndex = c;
-            fileTip.SetToolTip(hw.photosList, (c < 0 || c >= hw.photos.Count) ? "" : Convert.ToString(hw.photos[c]["filename"]));
+            int index = form.photosList.IndexFromPoint(e.Location);
+            if (index == tipIndex) return;
+            tipIndex = index;
+            fileTip.SetToolTip(form.photosList, (index < 0 || index >= form.photos.Count) ? "" : Convert.ToString(form.photos[index]["filename"]));
         }
 
-        public void hy(object sender, EventArgs e) => fileTip.Dispose();
+        public void FormDisposed(object sender, EventArgs e) => fileTip.Dispose();
     }
 
     private async void OpenHistoryRow(object sender, DataGridViewCellEventArgs e)
@@ -267,11 +266,11 @@ public sealed partial class AgentForm : Form
     /// <summary>
     /// Pairs the owning form with the report id shown in the detail window.
     /// </summary>
-    private sealed class aq
+    private sealed class ReportOwner
     {
-        public AgentForm ir;
+        public AgentForm form;
         public string id;
-        public aq()
+        public ReportOwner()
         {
         }
     }
@@ -279,10 +278,10 @@ public sealed partial class AgentForm : Form
     /// <summary>
     /// Holds the report record that rendering reads.
     /// </summary>
-    private sealed class ar
+    private sealed class ReportRecord
     {
         public System.Collections.Generic.Dictionary<string, object> r;
-        public ar()
+        public ReportRecord()
         {
         }
     }
@@ -291,23 +290,23 @@ public sealed partial class AgentForm : Form
     /// Holds the detail window, which is used as the owner of the message boxes and the file picker
     /// below.
     /// </summary>
-    private sealed class at
+    private sealed class ReportWindow
     {
         public Form window;
-        public at()
+        public ReportWindow()
         {
         }
     }
 
-    private sealed partial class au
+    private sealed partial class ReportWindowState
     {
         /// <summary>
         /// These references reach the window, the record and the form/id pair through their
-        /// holders, so a record replaced in iu is seen by the next render.
+        /// holders, so a record replaced in report is seen by the next render.
         /// </summary>
-        public at it;
-        public ar iu;
-        public aq iv;
+        public ReportWindow view;
+        public ReportRecord report;
+        public ReportOwner owner;
         public TextBox display;
         public FlowLayoutPanel gallery;
         public TextBox input;
@@ -334,62 +333,62 @@ public sealed partial class AgentForm : Form
         public Timer poll;
         public bool polling;
         public string lastImages;
-        public au()
+        public ReportWindowState()
         {
         }
 
-        public void iw()
+        public void RenderReport()
         {
             // Any missing key reads as "", so a partial record still renders and the button rules
             // treat the absent field as empty.
-            Func<string, string> c = k =>
-                iu.r.ContainsKey(k) ? Convert.ToString(iu.r[k]) : "";
-            System.Text.StringBuilder e = new System.Text.StringBuilder();
-            e.AppendLine("问题：" + c("title"));
-            e.AppendLine("任务编号：" + iv.id);
-            e.AppendLine("处理进度：" + c("progress") + " · 客户确认：" + c("state"));
-            e.AppendLine("接单人：" + c("accepted_by_name"));
-            e.AppendLine();
-            e.AppendLine("我提交的问题");
-            e.AppendLine(c("problem"));
-            e.AppendLine();
-            e.AppendLine("处理结果");
-            e.AppendLine(c("result") == "" ? "尚未填写" : c("result"));
-            e.AppendLine();
-            e.AppendLine("沟通记录（每5秒刷新）");
-            if (iu.r.ContainsKey("replies"))
+            Func<string, string> field = key =>
+                report.r.ContainsKey(key) ? Convert.ToString(report.r[key]) : "";
+            System.Text.StringBuilder text = new System.Text.StringBuilder();
+            text.AppendLine("问题：" + field("title"));
+            text.AppendLine("任务编号：" + owner.id);
+            text.AppendLine("处理进度：" + field("progress") + " · 客户确认：" + field("state"));
+            text.AppendLine("接单人：" + field("accepted_by_name"));
+            text.AppendLine();
+            text.AppendLine("我提交的问题");
+            text.AppendLine(field("problem"));
+            text.AppendLine();
+            text.AppendLine("处理结果");
+            text.AppendLine(field("result") == "" ? "尚未填写" : field("result"));
+            text.AppendLine();
+            text.AppendLine("沟通记录（每5秒刷新）");
+            if (report.r.ContainsKey("replies"))
             {
                 // Each reply is written as sender, converted time and whether staff or the
                 // customer wrote it, then its content. Attachments are listed by filename only.
-                foreach (System.Collections.Generic.Dictionary<string, object> f in (System.Collections.IEnumerable)iu.r["replies"])
+                foreach (System.Collections.Generic.Dictionary<string, object> entry in (System.Collections.IEnumerable)report.r["replies"])
                 {
-                    e.AppendLine(Convert.ToString(f["actor_name"]) + " · " + BeijingTime(f["created_at"]) + " · " + (Convert.ToString(f["source"]) == "staff" ? "启明客服" : "客户反馈"));
-                    e.AppendLine(Convert.ToString(f["content"]));
-                    if (f.ContainsKey("attachments"))
+                    text.AppendLine(Convert.ToString(entry["actor_name"]) + " · " + BeijingTime(entry["created_at"]) + " · " + (Convert.ToString(entry["source"]) == "staff" ? "启明客服" : "客户反馈"));
+                    text.AppendLine(Convert.ToString(entry["content"]));
+                    if (entry.ContainsKey("attachments"))
                     {
-                        foreach (System.Collections.Generic.Dictionary<string, object> g in (System.Collections.IEnumerable)f["attachments"])
-                            e.AppendLine("图片：" + Convert.ToString(g["filename"]) + "（下方缩略图可点击查看）");
+                        foreach (System.Collections.Generic.Dictionary<string, object> file in (System.Collections.IEnumerable)entry["attachments"])
+                            text.AppendLine("图片：" + Convert.ToString(file["filename"]) + "（下方缩略图可点击查看）");
                     }
-                    e.AppendLine();
+                    text.AppendLine();
                 }
             }
 
-            display.Text = e.ToString();
+            display.Text = text.ToString();
             // Example: status "已完成" with any state other than "已确认" enables confirm, reopen, reply
             // and hide. Once state becomes "已确认", confirm and reply turn off and reopen stays on.
-            confirm.Enabled = c("status") == "已完成" && c("state") != "已确认";
-            reopen.Enabled = c("status") == "已完成" || c("state") == "已确认";
-            reply.Enabled = c("state") != "已确认" && c("status") != "已关闭";
+            confirm.Enabled = field("status") == "已完成" && field("state") != "已确认";
+            reopen.Enabled = field("status") == "已完成" || field("state") == "已确认";
+            reply.Enabled = field("state") != "已确认" && field("status") != "已关闭";
             // edit and withdraw share one rule: status "待处理" and an empty or missing
             // "accepted_at".
-            edit.Enabled = withdraw.Enabled = c("status") == "待处理" && c("accepted_at") == "";
+            edit.Enabled = withdraw.Enabled = field("status") == "待处理" && field("accepted_at") == "";
             // cancel is available only while work is "处理中" or "阻塞" and no "申请取消" state is already
             // recorded.
-            cancel.Enabled = (c("status") == "处理中" || c("status") == "阻塞") && c("state") != "申请取消";
-            hide.Enabled = c("status") == "已完成" || c("status") == "已关闭";
+            cancel.Enabled = (field("status") == "处理中" || field("status") == "阻塞") && field("state") != "申请取消";
+            hide.Enabled = field("status") == "已完成" || field("status") == "已关闭";
         }
 
-        public void ix(object sender, FormClosingEventArgs e)
+        public void WindowClosing(object sender, FormClosingEventArgs e)
         {
             // Closing is refused outright while an action is running or awaiting its result.
             // Otherwise unsent text or attachments need a Yes to close.
@@ -398,13 +397,13 @@ public sealed partial class AgentForm : Form
                 e.Cancel = true;
                 hint.Text = "正在保存或结果待确认，请等待或重试同一操作";
             }
-            else if ((input.Text.Trim() != "" || messageImages.Count > 0) && MessageBox.Show(it.window, "尚有未发送内容，确认关闭？", "未发送消息", MessageBoxButtons.YesNo) != DialogResult.Yes)
+            else if ((input.Text.Trim() != "" || messageImages.Count > 0) && MessageBox.Show(view.window, "尚有未发送内容，确认关闭？", "未发送消息", MessageBoxButtons.YesNo) != DialogResult.Yes)
             {
                 e.Cancel = true;
             }
         }
 
-        public void jh(object sender, EventArgs e)
+        public void AddImageClicked(object sender, EventArgs e)
         {
             // Ignored while an action is busy or pending, so the attachments of a message in
             // flight cannot change.
@@ -413,22 +412,22 @@ public sealed partial class AgentForm : Form
             {
                 using (OpenFileDialog picker = new OpenFileDialog { Filter = AttachmentFilter })
                 {
-                    if (picker.ShowDialog(it.window) != DialogResult.OK) return;
+                    if (picker.ShowDialog(view.window) != DialogResult.OK) return;
                     // The cap is checked after the picker closes, so a fourth choice is refused
                     // with the message placed in hint.
                     if (messageImages.Count >= 3) throw new Exception("每条消息最多3个附件");
-                    System.Collections.Generic.Dictionary<string, object> image = iv.ir.ReadAttachment(picker.FileName);
+                    System.Collections.Generic.Dictionary<string, object> image = owner.form.ReadAttachment(picker.FileName);
                     messageImages.Add(image);
                     hint.Text = "待发送附件：" + messageImages.Count + " 个";
                 }
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                hint.Text = x.Message;
+                hint.Text = ex.Message;
             }
         }
 
-        public void ji(object sender, EventArgs e)
+        public void ClearImagesClicked(object sender, EventArgs e)
         {
             if (actionBusy || pendingAction != "") return;
             // Clears only unsent attachments. Typed text in input is left as it is.
@@ -436,13 +435,13 @@ public sealed partial class AgentForm : Form
             hint.Text = "待发附件已清空";
         }
 
-        public void jl(object sender, FormClosedEventArgs e)
+        public void WindowClosed(object sender, FormClosedEventArgs e)
         {
             // The timer is stopped before it is disposed so no further Tick runs. The gallery's
             // images are then released through the form.
             poll.Stop();
             poll.Dispose();
-            iv.ir.DisposeReportImages(gallery);
+            owner.form.DisposeReportImages(gallery);
         }
     }
 }

@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 public sealed partial class AgentForm : Form {
-    private sealed partial class au {
+    private sealed partial class ReportWindowState {
         internal async Task RunAction(string action) {
             // A second call while a request is in flight is dropped, so a double click does not
             // post twice.
@@ -28,8 +28,8 @@ public sealed partial class AgentForm : Form {
                 hint.Text = "请填写回复或重开原因";
                 return;
             }
-            if (action == "confirm" && MessageBox.Show(it.window, "确认该问题已经解决？", "客户确认", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
-            if ((action == "withdraw" || action == "hide" || action == "cancel-request") && MessageBox.Show(it.window,
+            if (action == "confirm" && MessageBox.Show(view.window, "确认该问题已经解决？", "客户确认", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
+            if ((action == "withdraw" || action == "hide" || action == "cancel-request") && MessageBox.Show(view.window,
                     action == "hide" ? "仅从本设备列表隐藏，处理记录仍保留。继续？" : action == "withdraw" ? "撤回后停止处理，记录仍保留。继续？" : "向服务人员申请取消？",
                     "确认操作", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
             // On retry the stored key and body are reused unchanged, so a reply that timed out is
@@ -43,8 +43,8 @@ public sealed partial class AgentForm : Form {
                 payload.Add("attachments", action == "reply" ? messageImages : new List<Dictionary<string, object>>());
                 // Sends the receipt_revision of the last fetched report, or 0 when the report has
                 // none.
-                payload.Add("receipt_revision", iu.r.ContainsKey("receipt_revision") ? iu.r["receipt_revision"] : 0);
-                body = iv.ir.json.Serialize(payload);
+                payload.Add("receipt_revision", report.r.ContainsKey("receipt_revision") ? report.r["receipt_revision"] : 0);
+                body = owner.form.json.Serialize(payload);
             }
             // Pending state is recorded before the request, so any failure below still has it
             // available for a retry.
@@ -56,15 +56,15 @@ public sealed partial class AgentForm : Form {
             input.ReadOnly = true;
             try {
                 try {
-                    iv.ir.EnsureBound();
-                    await iv.ir.Api("POST", "/api/v1/desktop-support/reports/" + iv.id + "/" + action, body, true, key);
+                    owner.form.EnsureBound();
+                    await owner.form.Api("POST", "/api/v1/desktop-support/reports/" + owner.id + "/" + action, body, true, key);
                     // Cleared as soon as the POST returns, before the refetch, so an error in the
                     // refetch no longer keeps the action pending.
                     pendingAction = pendingKey = pendingBody = "";
                     input.Clear();
                     messageImages.Clear();
-                    iu.r = await iv.ir.Api("GET", "/api/v1/desktop-support/reports/" + iv.id, null, true, null);
-                    iv.ir.EnsureBound();
+                    report.r = await owner.form.Api("GET", "/api/v1/desktop-support/reports/" + owner.id, null, true, null);
+                    owner.form.EnsureBound();
                     hint.Text = "操作已保存";
                     render();
                 } catch (CrmHttpException ex) {
@@ -98,15 +98,15 @@ public sealed partial class AgentForm : Form {
         internal async void HideClicked(object sender, EventArgs e) {
             await act("hide");
             // History is reloaded only when the hide did not end up pending.
-            if (pendingAction == "") await iv.ir.LoadHistory();
+            if (pendingAction == "") await owner.form.LoadHistory();
         }
 
         internal async void EditClicked(object sender, EventArgs e) {
             // Editing is refused while an action is running or awaiting retry.
             if (actionBusy || pendingAction != "") return;
             try {
-                await iv.ir.editUnacceptedReport(it.window, iv.id, iu.r);
-                iu.r = await iv.ir.Api("GET", "/api/v1/desktop-support/reports/" + iv.id, null, true, null);
+                await owner.form.EditUnacceptedReport(view.window, owner.id, report.r);
+                report.r = await owner.form.Api("GET", "/api/v1/desktop-support/reports/" + owner.id, null, true, null);
                 render();
             } catch (Exception ex) {
                 hint.Text = ex.Message;
@@ -127,9 +127,9 @@ public sealed partial class AgentForm : Form {
 
         internal async void RefreshClicked(object sender, EventArgs e) {
             try {
-                iv.ir.EnsureBound();
-                iu.r = await iv.ir.Api("GET", "/api/v1/desktop-support/reports/" + iv.id, null, true, null);
-                iv.ir.EnsureBound();
+                owner.form.EnsureBound();
+                report.r = await owner.form.Api("GET", "/api/v1/desktop-support/reports/" + owner.id, null, true, null);
+                owner.form.EnsureBound();
                 render();
                 hint.Text = "已刷新";
             } catch (Exception ex) {
@@ -140,26 +140,26 @@ public sealed partial class AgentForm : Form {
         internal async void PollTick(object sender, EventArgs e) {
             // A tick is skipped during another poll, an action or a pending retry, so a poll never
             // replaces the report mid-action; it is also skipped once the window is disposed.
-            if (polling || actionBusy || pendingAction != "" || it.window.IsDisposed) return;
+            if (polling || actionBusy || pendingAction != "" || view.window.IsDisposed) return;
             polling = true;
             try {
                 try {
-                    Dictionary<string, object> report = await iv.ir.Api("GET", "/api/v1/desktop-support/reports/" + iv.id, null, true, null);
+                    Dictionary<string, object> latest = await owner.form.Api("GET", "/api/v1/desktop-support/reports/" + owner.id, null, true, null);
                     // The window may have closed during the await.
-                    if (it.window.IsDisposed) return;
-                    iu.r = report;
+                    if (view.window.IsDisposed) return;
+                    report.r = latest;
                     render();
-                    if (it.window.Visible && Form.ActiveForm == it.window) iv.ir.MarkChatRead(iv.id, iu.r);
+                    if (view.window.Visible && Form.ActiveForm == view.window) owner.form.MarkChatRead(owner.id, report.r);
                     // Attachments are compared as serialized JSON, so the gallery reloads only
                     // when that text differs from the last loaded one.
-                    string images = iv.ir.json.Serialize(iu.r.ContainsKey("attachments") ? iu.r["attachments"] : null);
+                    string images = owner.form.json.Serialize(report.r.ContainsKey("attachments") ? report.r["attachments"] : null);
                     if (images != lastImages) {
                         lastImages = images;
-                        await iv.ir.LoadReportImages(it.window, gallery, iv.id, iu.r);
+                        await owner.form.LoadReportImages(view.window, gallery, owner.id, report.r);
                     }
                     hint.Text = "沟通记录已刷新 · " + DateTime.Now.ToString("HH:mm:ss");
                 } catch (Exception ex) {
-                    if (!it.window.IsDisposed) hint.Text = "刷新失败：" + ex.Message;
+                    if (!view.window.IsDisposed) hint.Text = "刷新失败：" + ex.Message;
                 }
             } finally {
                 // Always reset, even after a failure or an early return, so later ticks can poll
