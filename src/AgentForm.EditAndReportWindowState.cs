@@ -8,7 +8,11 @@
  * usable, and refuses closing or attaching while an action is busy or its result is unconfirmed.
  */
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 public sealed partial class AgentForm : Form
@@ -18,20 +22,20 @@ public sealed partial class AgentForm : Form
     /// "problem" keys. A null value shows as an empty box, and a missing key throws before the
     /// dialog appears. The returned task completes once the dialog has closed.
     /// </summary>
-    private async System.Threading.Tasks.Task EditUnacceptedReport(System.Windows.Forms.Form parent, string id, System.Collections.Generic.Dictionary<string, object> record)
+    private async Task EditUnacceptedReport(Form parent, string id, Dictionary<string, object> record)
     {
         // Created before the try so the finally can dispose it however the wiring or showing ends.
-        Form dialog = new Form { Text = "编辑未接单报障", Size = new System.Drawing.Size(760, 640), StartPosition = FormStartPosition.CenterParent, Font = Font, Padding = new Padding(20), BackColor = Canvas };
+        Form dialog = new Form { Text = "编辑未接单报障", Size = new Size(760, 640), StartPosition = FormStartPosition.CenterParent, Font = Font, Padding = new Padding(20), BackColor = Canvas };
         try
         {
             TextBox title = new TextBox { Dock = DockStyle.Top, Text = Convert.ToString(record["title"]), MaxLength = 160 };
             TextBox text = new TextBox { Dock = DockStyle.Fill, Multiline = true, ScrollBars = ScrollBars.Vertical, Text = Convert.ToString(record["problem"]), MaxLength = 1800 };
-            System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>> images = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>();
+            List<Dictionary<string, object>> images = new List<Dictionary<string, object>>();
             ListBox list = new ListBox { Dock = DockStyle.Bottom, Height = 90 };
             FlowLayoutPanel row = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 60 };
             Button add = new Button { Text = "补充附件", Width = 120, Height = 40 };
             Button remove = new Button { Text = "移除新增图", Width = 120, Height = 40 };
-            Button save = new Button { Text = "保存修改", Width = 120, Height = 40, BackColor = Primary, ForeColor = System.Drawing.Color.White };
+            Button save = new Button { Text = "保存修改", Width = 120, Height = 40, BackColor = Primary, ForeColor = Color.White };
             Label hint = new Label { Dock = DockStyle.Bottom, Height = 48, Text = "仅未接单时可修改。原有附件保留，可补充附件（总计最多5个）。", ForeColor = Muted };
             // These three locals are captured by the handlers below, so they keep their values
             // across clicks for the lifetime of this dialog.
@@ -160,7 +164,7 @@ public sealed partial class AgentForm : Form
         /// Switches to page n. Only page 1 also reloads history, and the returned task completes
         /// after that reload.
         /// </summary>
-        public async System.Threading.Tasks.Task Open()
+        public async Task Open()
         {
             layout.form.ShowPage(n);
             if (n == 1)
@@ -173,7 +177,7 @@ public sealed partial class AgentForm : Form
     private sealed class TaskHandler
     {
         public AgentForm form;
-        public Func<System.Threading.Tasks.Task> action;
+        public Func<Task> action;
         public TaskHandler()
         {
         }
@@ -207,10 +211,10 @@ public sealed partial class AgentForm : Form
         /// Func&lt;Task&gt; is expected. An exception from action is thrown directly rather than
         /// stored in the task.
         /// </summary>
-        public System.Threading.Tasks.Task Run()
+        public Task Run()
         {
             action.Invoke();
-            return System.Threading.Tasks.Task.FromResult<int>(0);
+            return Task.FromResult(0);
         }
     }
 
@@ -250,14 +254,14 @@ public sealed partial class AgentForm : Form
         await OpenReportDetail(Convert.ToString(historyGrid.Rows[e.RowIndex].Tag));
     }
 
-    private async System.Threading.Tasks.Task PreviousHistoryPage()
+    private async Task PreviousHistoryPage()
     {
         // The page number changes before the reload, so LoadHistory reads the new value.
         historyPageNumber--;
         await LoadHistory();
     }
 
-    private async System.Threading.Tasks.Task NextHistoryPage()
+    private async Task NextHistoryPage()
     {
         historyPageNumber++;
         await LoadHistory();
@@ -280,7 +284,7 @@ public sealed partial class AgentForm : Form
     /// </summary>
     private sealed class ReportRecord
     {
-        public System.Collections.Generic.Dictionary<string, object> r;
+        public Dictionary<string, object> r;
         public ReportRecord()
         {
         }
@@ -310,7 +314,7 @@ public sealed partial class AgentForm : Form
         public TextBox display;
         public FlowLayoutPanel gallery;
         public TextBox input;
-        public System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>> messageImages;
+        public List<Dictionary<string, object>> messageImages;
         public Label hint;
         public FlowLayoutPanel bar;
         public Button reply;
@@ -329,7 +333,7 @@ public sealed partial class AgentForm : Form
         public string pendingKey;
         public string pendingBody;
         public bool actionBusy;
-        public Func<string, System.Threading.Tasks.Task> act;
+        public Func<string, Task> act;
         public Timer poll;
         public bool polling;
         public string lastImages;
@@ -343,7 +347,7 @@ public sealed partial class AgentForm : Form
             // treat the absent field as empty.
             Func<string, string> field = key =>
                 report.r.ContainsKey(key) ? Convert.ToString(report.r[key]) : "";
-            System.Text.StringBuilder text = new System.Text.StringBuilder();
+            StringBuilder text = new StringBuilder();
             text.AppendLine("问题：" + field("title"));
             text.AppendLine("任务编号：" + owner.id);
             text.AppendLine("处理进度：" + field("progress") + " · 客户确认：" + field("state"));
@@ -360,13 +364,13 @@ public sealed partial class AgentForm : Form
             {
                 // Each reply is written as sender, converted time and whether staff or the
                 // customer wrote it, then its content. Attachments are listed by filename only.
-                foreach (System.Collections.Generic.Dictionary<string, object> entry in (System.Collections.IEnumerable)report.r["replies"])
+                foreach (Dictionary<string, object> entry in (IEnumerable)report.r["replies"])
                 {
                     text.AppendLine(Convert.ToString(entry["actor_name"]) + " · " + BeijingTime(entry["created_at"]) + " · " + (Convert.ToString(entry["source"]) == "staff" ? "启明客服" : "客户反馈"));
                     text.AppendLine(Convert.ToString(entry["content"]));
                     if (entry.ContainsKey("attachments"))
                     {
-                        foreach (System.Collections.Generic.Dictionary<string, object> file in (System.Collections.IEnumerable)entry["attachments"])
+                        foreach (Dictionary<string, object> file in (IEnumerable)entry["attachments"])
                             text.AppendLine("图片：" + Convert.ToString(file["filename"]) + "（下方缩略图可点击查看）");
                     }
                     text.AppendLine();
@@ -416,7 +420,7 @@ public sealed partial class AgentForm : Form
                     // The cap is checked after the picker closes, so a fourth choice is refused
                     // with the message placed in hint.
                     if (messageImages.Count >= 3) throw new Exception("每条消息最多3个附件");
-                    System.Collections.Generic.Dictionary<string, object> image = owner.form.ReadAttachment(picker.FileName);
+                    Dictionary<string, object> image = owner.form.ReadAttachment(picker.FileName);
                     messageImages.Add(image);
                     hint.Text = "待发送附件：" + messageImages.Count + " 个";
                 }
