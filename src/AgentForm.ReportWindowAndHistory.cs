@@ -191,7 +191,7 @@ public sealed partial class AgentForm : Form
                                     // remote_support_ended_at when present, otherwise the
                                     // provider. The "已记录的判断" line appears only when at least one
                                     // of its three flags is true, and lists each true one.
-                                    detail+="技术人员在关闭时认为问题已解决；原处理逻辑如下。\r\n\r\n关闭附注：\r\n"+(closed.ContainsKey("work_summary")&&closed["work_summary"]!=null?Convert.ToString(closed["work_summary"]):"未填写")+(closed.ContainsKey("remote_support_used")&&Convert.ToBoolean(closed["remote_support_used"])==true?"\r\n\r\n使用远程支持："+(closed.ContainsKey("remote_support_ended_at")&&closed["remote_support_ended_at"]!=null?BeijingTime(closed["remote_support_ended_at"]):Convert.ToString(closed["remote_support_provider"])):"")+(closed.ContainsKey("remote_support_event")&&closed["remote_support_event"]!=null?"\r\n经过："+Convert.ToString(closed["remote_support_event"]):"")+(closed.ContainsKey("leave_product_in_place")&&Convert.ToBoolean(closed["leave_product_in_place"])==true?"\r\n处理后保留：是":"")+(closed.ContainsKey("independent_on_site_failure")&&Convert.ToBoolean(closed["independent_on_site_failure"])==true?"\r\n交回现场前完成验证：是":"")+(closed.ContainsKey("not_necessary_to_return_to_site")&&Convert.ToBoolean(closed["not_necessary_to_return_to_site"])==true?"\r\n判断不需要返回现场：是":"")+(closed.ContainsKey("return_to_site_for_deeper_examination")&&Convert.ToBoolean(closed["return_to_site_for_deeper_examination"])==true?"\r\n去现场做更深入检查：是":"")+((closed.ContainsKey("factory_confirmed_resolved")&&Convert.ToBoolean(closed["factory_confirmed_resolved"])==true)||(closed.ContainsKey("enterprise_can_retain_product")&&Convert.ToBoolean(closed["enterprise_can_retain_product"])==true)||(closed.ContainsKey("library_capture_available")&&Convert.ToBoolean(closed["library_capture_available"])==true)?"\r\n已记录的判断："+(closed.ContainsKey("factory_confirmed_resolved")&&Convert.ToBoolean(closed["factory_confirmed_resolved"])==true?"厂方认定报告问题已解决 ":"")+(closed.ContainsKey("enterprise_can_retain_product")&&Convert.ToBoolean(closed["enterprise_can_retain_product"])==true?"企业可保留/使用 ":"")+(closed.ContainsKey("library_capture_available")&&Convert.ToBoolean(closed["library_capture_available"])==true?"曙光库在当前画面生效":""):"");
+                                    detail+="技术人员在关闭时认为问题已解决；原处理逻辑如下。\r\n\r\n关闭附注：\r\n"+(closed.ContainsKey("work_summary")&&closed["work_summary"]!=null?Convert.ToString(closed["work_summary"]):"未填写")+(closed.ContainsKey("remote_support_used")&&Convert.ToBoolean(closed["remote_support_used"])?"\r\n\r\n使用远程支持："+(closed.ContainsKey("remote_support_ended_at")&&closed["remote_support_ended_at"]!=null?BeijingTime(closed["remote_support_ended_at"]):Convert.ToString(closed["remote_support_provider"])):"")+(closed.ContainsKey("remote_support_event")&&closed["remote_support_event"]!=null?"\r\n经过："+Convert.ToString(closed["remote_support_event"]):"")+(closed.ContainsKey("leave_product_in_place")&&Convert.ToBoolean(closed["leave_product_in_place"])?"\r\n处理后保留：是":"")+(closed.ContainsKey("independent_on_site_failure")&&Convert.ToBoolean(closed["independent_on_site_failure"])?"\r\n交回现场前完成验证：是":"")+(closed.ContainsKey("not_necessary_to_return_to_site")&&Convert.ToBoolean(closed["not_necessary_to_return_to_site"])?"\r\n判断不需要返回现场：是":"")+(closed.ContainsKey("return_to_site_for_deeper_examination")&&Convert.ToBoolean(closed["return_to_site_for_deeper_examination"])?"\r\n去现场做更深入检查：是":"")+((closed.ContainsKey("factory_confirmed_resolved")&&Convert.ToBoolean(closed["factory_confirmed_resolved"]))||(closed.ContainsKey("enterprise_can_retain_product")&&Convert.ToBoolean(closed["enterprise_can_retain_product"]))||(closed.ContainsKey("library_capture_available")&&Convert.ToBoolean(closed["library_capture_available"]))?"\r\n已记录的判断："+(closed.ContainsKey("factory_confirmed_resolved")&&Convert.ToBoolean(closed["factory_confirmed_resolved"])?"厂方认定报告问题已解决 ":"")+(closed.ContainsKey("enterprise_can_retain_product")&&Convert.ToBoolean(closed["enterprise_can_retain_product"])?"企业可保留/使用 ":"")+(closed.ContainsKey("library_capture_available")&&Convert.ToBoolean(closed["library_capture_available"])?"曙光库在当前画面生效":""):"");
                                 }
                                 else
                                 {
@@ -203,7 +203,7 @@ public sealed partial class AgentForm : Form
                                     // gives "未解决：缺件", the follow-up line, and "未记录，请联系厂方确认" for
                                     // current use.
                                     if(Convert.ToString(latest["status"])=="已完成"&&latest.ContainsKey("problem_resolved")&&latest["problem_resolved"]!=null)
-                                        detail+="\r\n\r\n报障处理结果："+(Convert.ToBoolean(latest["problem_resolved"])==true?"已解决":latest.ContainsKey("unsolved_reason")&&latest["unsolved_reason"]!=null?"未解决："+Convert.ToString(latest["unsolved_reason"]):"已填写")+(Convert.ToBoolean(latest["problem_resolved"])==true?"":latest.ContainsKey("follow_up_action")&&latest["follow_up_action"]!=null?"\r\n厂方跟进事项："+Convert.ToString(latest["follow_up_action"]):"")+"\r\n处理后客户目前可正常使用："+(latest.ContainsKey("customer_can_operate_now")&&latest["customer_can_operate_now"]!=null?Convert.ToBoolean(latest["customer_can_operate_now"])==true?"能":"不能":"未记录，请联系厂方确认")+"\r\n经过："+(latest.ContainsKey("processing_outcome")&&latest["processing_outcome"]!=null?Convert.ToString(latest["processing_outcome"]):"未记录")+(latest.ContainsKey("processing_log")&&latest["processing_log"]!=null?"\r\n完整处理记录："+Convert.ToString(latest["processing_log"]):"");
+                                        detail+="\r\n\r\n报障处理结果："+(Convert.ToBoolean(latest["problem_resolved"])?"已解决":latest.ContainsKey("unsolved_reason")&&latest["unsolved_reason"]!=null?"未解决："+Convert.ToString(latest["unsolved_reason"]):"已填写")+(Convert.ToBoolean(latest["problem_resolved"])?"":latest.ContainsKey("follow_up_action")&&latest["follow_up_action"]!=null?"\r\n厂方跟进事项："+Convert.ToString(latest["follow_up_action"]):"")+"\r\n处理后客户目前可正常使用："+(latest.ContainsKey("customer_can_operate_now")&&latest["customer_can_operate_now"]!=null?Convert.ToBoolean(latest["customer_can_operate_now"])?"能":"不能":"未记录，请联系厂方确认")+"\r\n经过："+(latest.ContainsKey("processing_outcome")&&latest["processing_outcome"]!=null?Convert.ToString(latest["processing_outcome"]):"未记录")+(latest.ContainsKey("processing_log")&&latest["processing_log"]!=null?"\r\n完整处理记录："+Convert.ToString(latest["processing_log"]):"");
                                     else if(Convert.ToString(latest["status"])=="已完成") detail+="\r\n\r\n报障处理结果："+(!latest.ContainsKey("result")||latest["result"]==null||Convert.ToString(latest["result"])=="无更进一步附注"?"未填写处理解决信息":"旧版记录："+Convert.ToString(latest["result"]));
                                 }
                                 comments.Text=detail;
@@ -285,7 +285,9 @@ public sealed partial class AgentForm : Form
                                 pendingBody="{\"latest_task_id\":\""+(r.ContainsKey("recorded_event_task_id")&&r["recorded_event_task_id"]!=null&&Convert.ToString(r["recorded_event_task_id"]).Length>0?Convert.ToString(r["recorded_event_task_id"]):Convert.ToString(r["task_id"]))+"\",\"title\":\""+JsonStr("客户反馈：问题"+(nowResolved?"已解决":"未解决"))+"\",\"event_type\":\""+(nowResolved?"customer_confirmed_resolved":"feedback")+"\",\"event_message\":\""+JsonStr(input.Text)+"\",\"context\":{\"customer_effect\":\""+(nowResolved?"resolved":"not_resolved")+"\"},\"open_related_task\":"+(nowResolved?"false":"true")+",\"affects_previous_conclusion\":false}";
                             }
                             else if(action=="edit")
-                                pendingBody=pendingBody;
+                            {
+                                // The edit dialog above has built pendingBody.
+                            }
                             else if(action=="cancel")
                                 pendingBody="{\"latest_task_id\":\""+(r.ContainsKey("recorded_event_task_id")&&r["recorded_event_task_id"]!=null&&Convert.ToString(r["recorded_event_task_id"]).Length>0?Convert.ToString(r["recorded_event_task_id"]):Convert.ToString(r["task_id"]))+"\",\"event_type\":\"customer_cancel_request\",\"message\":\""+JsonStr(comments.Text)+"\",\"cancel_reason\":\""+JsonStr(Convert.ToString(((ComboBox)comments.Tag).SelectedItem))+"\",\"confirm\":true}";
                             else if(action=="reopen")
@@ -476,7 +478,7 @@ public sealed partial class AgentForm : Form
                 // Newline-joined image ids from the last poll; the gallery is rebuilt only when
                 // this changes.
                 string lastImages="";
-                System.Windows.Forms.Timer poll=new System.Windows.Forms.Timer();
+                Timer poll=new Timer();
                 poll.Interval=5000;
                 bool polling=false;
                 // Each tick re-reads the report; ticks are skipped while an earlier tick or a user
@@ -580,12 +582,12 @@ public sealed partial class AgentForm : Form
                     if(window.IsDisposed) return;
                     // The image arrives as base64 in content and is decoded into memory.
                     using(MemoryStream stream=new MemoryStream(Convert.FromBase64String(Convert.ToString(item["content"]))))
-                    using(System.Drawing.Image fullImage=System.Drawing.Image.FromStream(stream))
+                    using(Image fullImage=Image.FromStream(stream))
                     {
                         // Copying into a new Bitmap lets the stream and the decoded image be
                         // disposed at once; an image read with Image.FromStream needs its stream
                         // for as long as it is used.
-                        PictureBox thumb=new PictureBox{Image=new System.Drawing.Bitmap(fullImage),SizeMode=PictureBoxSizeMode.Zoom,Width=160,Height=112,Cursor=Cursors.Hand,BorderStyle=BorderStyle.FixedSingle};
+                        PictureBox thumb=new PictureBox{Image=new Bitmap(fullImage),SizeMode=PictureBoxSizeMode.Zoom,Width=160,Height=112,Cursor=Cursors.Hand,BorderStyle=BorderStyle.FixedSingle};
                         thumb.Click+=delegate{
                             // Clicking a thumbnail opens a larger view that shows the same Image
                             // object.
@@ -611,7 +613,7 @@ public sealed partial class AgentForm : Form
         // Returns at once if a load is running, so callers can start it without awaiting.
         if(loadingHistory) return;
         loadingHistory=true;
-        var vBack=previousPage;var vForward=nextPage;refreshHistory.Enabled=vForward.Enabled=vBack.Enabled=false;
+        refreshHistory.Enabled=nextPage.Enabled=previousPage.Enabled=false;
         try
         {
             EnsureBound();
