@@ -129,7 +129,7 @@ public sealed partial class AgentForm : Form {
     private void ShowPhotos() {
         photosList.Items.Clear();
         foreach (var item in photos) photosList.Items.Add(item["filename"]);
-        attachmentHeading.Text = "截图与文件 · " + photos.Count + " / 5";
+        attachmentHeading.Text = "截图与文件 · " + photos.Count + " / " + MaxAttachments;
         attachmentEmpty.Visible = photos.Count == 0;
         UpdateAnnotationState();
     }

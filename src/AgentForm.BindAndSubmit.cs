@@ -143,7 +143,7 @@ void EditSubmittedReport(object sender,EventArgs e){
  var text=new TextBox{Left=126,Top=86,Width=400,Height=190,Multiline=true,Text=Convert.ToString(record["content"]??"")};
  var images=new List<Dictionary<string,object>>();
  // Takes at most five dictionary attachments; a missing or non-array value yields none.
- foreach(var a in record["report_attachments"] as object[]??new object[0]){var item=a as Dictionary<string,object>;if(item!=null)images.Add(item);if(images.Count>=5)break;}
+ foreach(var a in record["report_attachments"] as object[]??new object[0]){var item=a as Dictionary<string,object>;if(item!=null)images.Add(item);if(images.Count>=MaxAttachments)break;}
  var list=new ListBox{Left=126,Top=286,Width=260,Height=74};foreach(var a in images)list.Items.Add(Convert.ToString(a["filename"]??""));
  var add=new Button{Text="添加",Left=398,Top=286,Width=66,Height=28};
  var remove=new Button{Text="移除",Left=474,Top=286,Width=52,Height=28};
@@ -154,7 +154,7 @@ void EditSubmittedReport(object sender,EventArgs e){
  add.Click+=delegate{
   // The count is checked after picking; a 1500-byte file is shown as 2 KB because the size is
   // rounded up.
-  try{using(var picker=new OpenFileDialog{Filter=AttachmentFilter}){if(picker.ShowDialog(dialog)!=DialogResult.OK)return;if(images.Count>=5)throw new Exception("最多补充5个附件");var file=ReadAttachment(picker.FileName);images.Add(file);list.Items.Add(Convert.ToString(file["filename"])+" · "+Math.Ceiling(Convert.ToDouble(file["size"])/1024d)+" KB");}}catch(Exception ex){hint.Text=ex.Message;}
+  try{using(var picker=new OpenFileDialog{Filter=AttachmentFilter}){if(picker.ShowDialog(dialog)!=DialogResult.OK)return;if(images.Count>=MaxAttachments)throw new Exception("最多补充5个附件");var file=ReadAttachment(picker.FileName);images.Add(file);list.Items.Add(Convert.ToString(file["filename"])+" · "+Math.Ceiling(Convert.ToDouble(file["size"])/1024d)+" KB");}}catch(Exception ex){hint.Text=ex.Message;}
  };
  // images and the list share indexes, so both remove the same entry.
  remove.Click+=delegate{int i=list.SelectedIndex;if(i>=0){images.RemoveAt(i);list.Items.RemoveAt(i);}};
