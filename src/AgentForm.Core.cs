@@ -142,7 +142,7 @@ public sealed partial class AgentForm : Form {
         UpdateAnnotationState();
     }
     private void Fail(string message) { status.Text = message; }
-    private Task Catch() { return Task.FromResult(0); }
+    private Task Completed() { return Task.FromResult(0); }
 
     private async Task Probe() {
         var answer = await Api("GET", "/api/v1/health", null, false);

@@ -180,7 +180,7 @@ public sealed partial class AgentForm : Form {
                     var stop = new Button { Text = "立即断开", Dock = DockStyle.Bottom, Height = 42 };
                     // The runtime is disposed before the end call, using the id and revision from
                     // the latest poll. If the call fails, the button is enabled again for a retry.
-                    stop.Click += async delegate { stop.Enabled = false; remoteRuntime.Dispose(); try { EnsureBound(); var c = new Dictionary<string, object>(); c["action"] = "end"; c["session_id"] = currentRemote["id"]; c["revision"] = currentRemote["revision"]; await Api("POST", "/api/v1/desktop-support/remote", json.Serialize(c), true, Guid.NewGuid().ToString()); remoteStatus.Close(); remoteStatus = null; } catch (Exception ex) { MessageBox.Show(ex.Message); stop.Enabled = true; } };
+                    stop.Click += async delegate { stop.Enabled = false; remoteRuntime.Dispose(); try { EnsureBound(); var end = new Dictionary<string, object>(); end["action"] = "end"; end["session_id"] = currentRemote["id"]; end["revision"] = currentRemote["revision"]; await Api("POST", "/api/v1/desktop-support/remote", json.Serialize(end), true, Guid.NewGuid().ToString()); remoteStatus.Close(); remoteStatus = null; } catch (Exception ex) { MessageBox.Show(ex.Message); stop.Enabled = true; } };
                     remoteStatus.Controls.Add(label); remoteStatus.Controls.Add(stop); remoteStatus.FormClosed += delegate { remoteStatus = null; }; remoteStatus.Show();
                 }
                 // The label is refreshed on every poll to show whether the engine has connected

@@ -347,13 +347,13 @@ public sealed partial class AgentForm : Form
                         }
                     }
                 };
-                withdraw.Click+=async delegate(object g,EventArgs a){await act("withdraw");};
-                cancel.Click+=async delegate(object g,EventArgs a){await act("cancel");};
-                hide.Click+=async delegate(object g,EventArgs a){await act("hide");};
-                edit.Click+=async delegate(object g,EventArgs a){await act("edit");};
+                withdraw.Click+=async delegate(object clickSender,EventArgs clickArgs){await act("withdraw");};
+                cancel.Click+=async delegate(object clickSender,EventArgs clickArgs){await act("cancel");};
+                hide.Click+=async delegate(object clickSender,EventArgs clickArgs){await act("hide");};
+                edit.Click+=async delegate(object clickSender,EventArgs clickArgs){await act("edit");};
                 // Sends the typed text and any uploaded attachments as one feedback event through
                 // the comments endpoint.
-                reply.Click+=async delegate(object g,EventArgs a)
+                reply.Click+=async delegate(object clickSender,EventArgs clickArgs)
                 {
                     if(pendingAction=="comment"&&input.Text.Length==0) input.Text=pendingBody!=null?pendingBody:"";
                     // Needs text or at least one attachment; either one alone is enough.
@@ -406,17 +406,17 @@ public sealed partial class AgentForm : Form
                 };
                 // Writes the resolved phrase into the input before calling act("state"), which
                 // reads it to mark the feedback as resolved.
-                confirm.Click+=async delegate(object g,EventArgs a){if(MessageBox.Show(window,"确认后该次现场处理将关闭。仍未解决时请保持未解决。","确认恢复正常",MessageBoxButtons.OKCancel,MessageBoxIcon.Question)!=DialogResult.OK)return;input.Text="厂方确认：问题已经解决。";await act("state");};
-                reopen.Click+=async delegate(object g,EventArgs a){await act("reopen");};
+                confirm.Click+=async delegate(object clickSender,EventArgs clickArgs){if(MessageBox.Show(window,"确认后该次现场处理将关闭。仍未解决时请保持未解决。","确认恢复正常",MessageBoxButtons.OKCancel,MessageBoxIcon.Question)!=DialogResult.OK)return;input.Text="厂方确认：问题已经解决。";await act("state");};
+                reopen.Click+=async delegate(object clickSender,EventArgs clickArgs){await act("reopen");};
                 // Ignored while a request runs, so a refresh cannot overwrite r in the middle of
                 // an action.
-                refresh.Click+=delegate(object g,EventArgs a){if(!actionBusy){render();LoadHistory();}};
+                refresh.Click+=delegate(object clickSender,EventArgs clickArgs){if(!actionBusy){render();LoadHistory();}};
                 Button addMessageImage=new Button{Text="添加沟通附件",Width=140,Height=40};
                 Button clearMessageImages=new Button{Text="清空待发附件",Width=140,Height=40};
                 // Uploads each picked file in turn and adds its result to messageImages. A file
                 // that is missing, larger than Int32.MaxValue bytes, refused at the privacy prompt
                 // or failing to upload is skipped, and the rest continue.
-                addMessageImage.Click+=async delegate(object g,EventArgs a)
+                addMessageImage.Click+=async delegate(object clickSender,EventArgs clickArgs)
                 {
                     using(OpenFileDialog picker=new OpenFileDialog
                     {
@@ -465,7 +465,7 @@ public sealed partial class AgentForm : Form
                 };
                 // Only the local list is emptied; files already uploaded remain on the server, as
                 // the message says.
-                clearMessageImages.Click+=delegate(object g,EventArgs a){messageImages.Clear();MessageBox.Show(window,"已清空本次沟通附件；已保存的附件记录不会被删除。","已清空附件",MessageBoxButtons.OK,MessageBoxIcon.Information);};
+                clearMessageImages.Click+=delegate(object clickSender,EventArgs clickArgs){messageImages.Clear();MessageBox.Show(window,"已清空本次沟通附件；已保存的附件记录不会被删除。","已清空附件",MessageBoxButtons.OK,MessageBoxIcon.Information);};
                 // These heights replace the ones set when the panels were created.
                 bar.Height=156;
                 compose.Height=280;

@@ -69,9 +69,9 @@ public sealed partial class AgentForm : Form {
     }
     /// <summary>
     /// Adapts a synchronous action to UiButton's Task-returning signature. The action runs first,
-    /// and the Task returned by Catch() is what the click handler awaits.
+    /// and the Task returned by Completed() is what the click handler awaits.
     /// </summary>
-    private Button UiAction(string text, bool primary, Action action) { return UiButton(text, primary, () => { action(); return Catch(); }); }
+    private Button UiAction(string text, bool primary, Action action) { return UiButton(text, primary, () => { action(); return Completed(); }); }
     private Label UiLabel(string text) { return new Label { Text = text, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Muted }; }
     /// <summary>
     /// Creates a one-column table that fills parent. A negative row value makes that row take 100
