@@ -1,7 +1,7 @@
 /*
  * A STAND-IN for the CRM server, not the real service: the real one cannot be had here. It keeps
  * its state in memory and serves, on 127.0.0.1, the endpoints that the agent calls (under /api/v1/,
- * as shared/gaps.md §4 reads them) and, under /staff/, a few plain verbs for the staff's side:
+ * as the agent's code reads them) and, under /staff/, a few plain verbs for the staff's side:
  * issuing device tokens, deciding enrollment requests, accepting, answering and completing
  * reports, and requesting remote sessions. Every body and answer is JSON; a refusal answers
  * {"message": …} with its status.
