@@ -213,7 +213,7 @@ public sealed partial class AgentForm : Form
         /// </summary>
         public Task Run()
         {
-            action.Invoke();
+            action();
             return Task.FromResult(0);
         }
     }
